@@ -850,7 +850,7 @@ namespace SultansGameAccessibility.Modules
                 int count = clickedEvent?.GetPersistentEventCount() ?? 0;
                 for (int listener = 0; listener < count; listener++)
                 {
-                    Object persistent = clickedEvent.GetPersistentTarget(listener);
+                    UnityEngine.Object persistent = clickedEvent.GetPersistentTarget(listener);
                     // Unlike the generic overload, this one requires the exact target instance, so
                     // each bag resolves its own filter button.
                     if (persistent != null &&
@@ -875,7 +875,7 @@ namespace SultansGameAccessibility.Modules
             int count = clickedEvent?.GetPersistentEventCount() ?? 0;
             for (int index = 0; index < count; index++)
             {
-                Object target = clickedEvent.GetPersistentTarget(index);
+                UnityEngine.Object target = clickedEvent.GetPersistentTarget(index);
                 if (target != null &&
                     string.Equals(clickedEvent.GetPersistentMethodName(index), methodName, System.StringComparison.Ordinal) &&
                     string.Equals(target.GetIl2CppType().Name, typeof(TTarget).Name, System.StringComparison.Ordinal))

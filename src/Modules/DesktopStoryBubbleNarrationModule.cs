@@ -1,5 +1,4 @@
 using System;
-using MultiLanguageTranslate;
 using SultansGameAccessibility.Speech;
 using SultansGameAccessibility.Unity;
 using TMPro;

@@ -1,5 +1,3 @@
-using Game;
-using SultansGameAccessibility.Core;
 using SultansGameAccessibility.Input;
 using SultansGameAccessibility.Localization;
 using SultansGameAccessibility.Speech;

@@ -1,6 +1,5 @@
 using System;
 using Il2CppSystem.Collections.Generic;
-using MultiLanguageTranslate;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -1,7 +1,5 @@
 using System;
 using Il2CppSystem.Collections.Generic;
-using MultiLanguageTranslate;
-using Player;
 using UnityEngine;
 using UnityEngine.UI;
 using SultansGameAccessibility.Localization;
@@ -207,7 +205,7 @@ public sealed class NotificationAccessibilityModule : IDisposable
             string announcement;
             if (item != null)
             {
-                announcement = _textReader.ReadItem(item);
+                announcement = _textReader.ReadItem(item, true);
             }
             else
             {
@@ -334,7 +332,7 @@ public sealed class NotificationAccessibilityModule : IDisposable
             }
 
             var key = BuildKey(item.Note);
-            var announcement = _textReader.ReadItem(item, includeSelectionRole: false);
+            var announcement = _textReader.ReadItem(item, includeState: false);
             if (announcement.Length == 0)
             {
                 return;

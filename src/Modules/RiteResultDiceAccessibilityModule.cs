@@ -42,7 +42,7 @@ namespace SultansGameAccessibility.Modules
             _textReader = new RiteResultDiceTextReader(localization ?? throw new ArgumentNullException(nameof(localization)));
         }
 
-        internal void Prepare(RiteResultDiceCountPromptController controller)
+        internal void PreparePrompt(RiteResultDiceCountPromptController controller)
         {
             try
             {
@@ -82,7 +82,7 @@ namespace SultansGameAccessibility.Modules
         /// The preparation prompt is tracked separately from the count prompt. Only its id and last
         /// spoken text are kept, so announcing it never needs Activate.
         /// </summary>
-        internal void Prepare(RiteResultDicePromptController controller)
+        internal void PreparePrompt(RiteResultDicePromptController controller)
         {
             try
             {
@@ -119,7 +119,7 @@ namespace SultansGameAccessibility.Modules
                 _lastPreparationAnnouncement = announcement;
                 // The queue is not cleared, so this text is added after anything already being
                 // spoken instead of cutting it off.
-                bool queued = _speech.Speak(announcement, clearQueue: false);
+                bool queued = _speech.Speak(announcement, interrupt: false);
                 Log(queued ? "RITE_RESULT_DICE_PREPARATION_SPEECH_OK queued=1 length=" + announcement.Length : "RITE_RESULT_DICE_PREPARATION_SPEECH_FAILED");
             }
             catch (Exception exception)
@@ -642,7 +642,7 @@ namespace SultansGameAccessibility.Modules
             }
             // Unlike the preparation prompt, this clears the queue, so the newest focus or state
             // change interrupts older speech.
-            bool queued = _speech.Speak(announcement, clearQueue: true);
+            bool queued = _speech.Speak(announcement, interrupt: true);
             Log(queued ? marker + "_OK length=" + announcement.Length : marker + "_FAILED");
         }
 

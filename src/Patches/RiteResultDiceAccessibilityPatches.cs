@@ -29,7 +29,7 @@ namespace SultansGameAccessibility.Patches
         [HarmonyPostfix]
         private static void Postfix(RiteResultDicePromptController __instance)
         {
-            RiteResultDiceAccessibilityPatch.GetModule()?.Prepare(__instance);
+            RiteResultDiceAccessibilityPatch.GetModule()?.PreparePrompt(__instance);
         }
     }
 
@@ -63,7 +63,7 @@ namespace SultansGameAccessibility.Patches
         [HarmonyPostfix]
         private static void Postfix(RiteResultDiceCountPromptController __instance)
         {
-            RiteResultDiceAccessibilityPatch.GetModule()?.Prepare(__instance);
+            RiteResultDiceAccessibilityPatch.GetModule()?.PreparePrompt(__instance);
         }
     }
 

@@ -1,0 +1,2 @@
+// The patch classes hold static state, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
