@@ -13,14 +13,14 @@ public class InputManagerNew : MonoBehaviour
     /// <summary>The game's own actions ("Cancel" and the rest), as the scene sets them up.</summary>
     public InputActionAsset actions;
 
-    public GameObject currentSelectionGameObject;
+    /// <summary>The object the event system has selected.</summary>
+    public GameObject currentSelectionGameObject => EventSystem.current?.currentSelectedGameObject;
 
     public ActivePanelManager activePanelManager = new ActivePanelManager();
 
     /// <summary>Makes the object the current selection, through the event system as the game does.</summary>
     public void SetSelectionGameObject(GameObject gameObject)
     {
-        currentSelectionGameObject = gameObject;
         EventSystem.current?.SetSelectedGameObject(gameObject);
     }
 
