@@ -5,6 +5,9 @@ public class QuestNode
     public bool isComplete;
     public bool isReceived;
 
+    /// <summary>The points its reward grants.</summary>
+    public int point;
+
     /// <summary>The quest's targets, in the order the story page lists them.</summary>
     public Target[] target;
 

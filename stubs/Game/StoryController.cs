@@ -18,6 +18,9 @@ public class StoryController : PanelBase
     public StoryItemController Current;
     public QuestNode CurrentQuest;
 
+    /// <summary>The player's story points, shown in PointCount.</summary>
+    public int Points;
+
     /// <summary>Unity's enable message: the page opens.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnEnable()
@@ -42,8 +45,7 @@ public class StoryController : PanelBase
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnRewardClicked()
     {
-        if (CurrentQuest != null && CurrentQuest.isComplete)
-            CurrentQuest.isReceived = true;
+        Claim(CurrentQuest);
     }
 
     /// <summary>Claims every complete quest's reward on the page.</summary>
@@ -54,9 +56,20 @@ public class StoryController : PanelBase
         for (var index = 0; index < items.Length; index++)
         {
             var item = items[index];
-            if (item != null && item.Item != null && item.Item.isComplete)
-                item.Item.isReceived = true;
+            if (item != null)
+                Claim(item.Item);
         }
+    }
+
+    /// <summary>A complete, unclaimed quest's reward: marked received, its points added and shown.</summary>
+    private void Claim(QuestNode quest)
+    {
+        if (quest == null || !quest.isComplete || quest.isReceived)
+            return;
+        quest.isReceived = true;
+        Points += quest.point;
+        if (PointCount != null)
+            PointCount.text = Points.ToString();
     }
 
     /// <summary>Closes the page.</summary>
