@@ -158,6 +158,10 @@ public sealed class RiteResultTests
                 Assert.Equal(NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.redraw_canceled", 1), redraw),
                     parts.Spoken[^1]);
 
+                // Confirm on another control of the list does neither: the prompt stays and the result waits.
+                Call(prompt, "OnConfirm");
+                Assert.True(prompt.gameObject.activeSelf);
+                Assert.Equal("The feast begins.", panel.textResult.content.text);
                 // Confirm on the unsubmittable next button goes to the result panel; the prompt stays.
                 GameApplication.input.SetSelectionGameObject(panel.btnNext.gameObject);
                 Call(prompt, "OnConfirm");
