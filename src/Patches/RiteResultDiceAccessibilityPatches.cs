@@ -20,7 +20,7 @@ namespace SultansGameAccessibility.Patches
     }
 
     /// <summary>
-    /// The preparation prompt and the count prompt both call Prepare on Show, but only the count
+    /// The preparation prompt and the count prompt both call PreparePrompt on Show, but only the count
     /// prompt's animation end calls Activate; the preparation prompt only announces.
     /// </summary>
     [HarmonyPatch(typeof(RiteResultDicePromptController), nameof(RiteResultDicePromptController.Show))]
