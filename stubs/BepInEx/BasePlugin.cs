@@ -1,5 +1,4 @@
 // Stand-in for BepInEx 6's IL2CPP BasePlugin: the class BepInEx constructs and calls Load() on, with its Log.
-using System;
 using System.Reflection;
 using BepInEx.Logging;
 

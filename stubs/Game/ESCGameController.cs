@@ -1,6 +1,5 @@
 // Stand-in for the game's ESCGameController (the desk's ESC menu): only the members the plug-in uses.
 using System.Runtime.CompilerServices;
-using UnityEngine;
 
 public class ESCGameController : PanelBase
 {

@@ -55,9 +55,6 @@ public class GameController : PanelBase
     public ESCGameController escGameController;
     public StoryController storyController;
 
-    /// <summary>Set once the desk's load continuation has run.</summary>
-    public bool loaded;
-
     public sealed class __c__DisplayClass0_0
     {
         public GameController __4__this { get; set; }
@@ -72,8 +69,6 @@ public class GameController : PanelBase
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void _Start_b__0()
         {
-            GameController controller = CS___8__locals1?.__4__this;
-            if (controller != null) controller.loaded = true;
         }
     }
 

@@ -1,6 +1,5 @@
 // Stand-in for the game's ModPanelController (the mod panel): only the members the plug-in uses.
 using System.Runtime.CompilerServices;
-using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 

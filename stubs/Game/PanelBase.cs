@@ -1,6 +1,5 @@
 // Stand-in for the game's PanelBase (the base of its UI panels): only the members the plug-in uses.
 using System.Runtime.CompilerServices;
-using UnityEngine;
 using UnityEngine.EventSystems;
 
 public class PanelBase : ActiveControl

@@ -1,7 +1,6 @@
 // Stand-in for the game's PromptChangeNameController (the rename dialog): only the members the plug-in uses.
 using System.Runtime.CompilerServices;
 using TMPro;
-using UnityEngine;
 using UnityEngine.UI;
 
 public class PromptChangeNameController : PanelBase

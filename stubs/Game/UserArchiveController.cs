@@ -1,7 +1,6 @@
 // Stand-in for the game's UserArchiveController (the save/load screen): only the members the plug-in uses.
 using System.Runtime.CompilerServices;
 using TMPro;
-using UnityEngine;
 
 public class UserArchiveController : PanelBase
 {

@@ -9,15 +9,11 @@ namespace Il2CppSystem.Collections.Generic
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> _items =
             new System.Collections.Generic.Dictionary<TKey, TValue>();
 
-        public int Count => _items.Count;
-
         public TValue this[TKey key]
         {
             get => _items[key];
             set => _items[key] = value;
         }
-
-        public void Add(TKey key, TValue value) => _items.Add(key, value);
 
         public bool ContainsKey(TKey key) => _items.ContainsKey(key);
 

@@ -22,8 +22,6 @@ namespace Il2CppSystem.Collections.Generic
 
         public bool Contains(T item) => _items.Contains(item);
 
-        public void Clear() => _items.Clear();
-
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

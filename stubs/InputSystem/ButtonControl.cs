@@ -40,7 +40,5 @@ namespace UnityEngine.InputSystem.Controls
             isPressed = false;
             InputAction.OnControlChanged(this);
         }
-
-        public override string ToString() => "/" + device.layout + "/" + name;
     }
 }

@@ -12,11 +12,9 @@ namespace UnityEngine.InputSystem
 
         private readonly List<string> _bindings = new List<string>();
 
-        internal InputAction(InputActionMap actionMap, string name, InputActionType type, string binding)
+        internal InputAction(string name, string binding)
         {
-            this.actionMap = actionMap;
             this.name = name;
-            this.type = type;
             if (!string.IsNullOrEmpty(binding))
             {
                 _bindings.Add(binding);
@@ -24,10 +22,6 @@ namespace UnityEngine.InputSystem
         }
 
         public string name { get; }
-
-        public InputActionType type { get; }
-
-        public InputActionMap actionMap { get; }
 
         public bool enabled { get; private set; }
 
@@ -73,8 +67,6 @@ namespace UnityEngine.InputSystem
             canceled = null;
         }
 
-        public override string ToString() => (actionMap is null ? string.Empty : actionMap.name + "/") + name;
-
         /// <summary>
         /// A button went down or up: each enabled action bound to it fires performed (down) or canceled (up),
         /// as the Input System does for a button action when the key crosses its press point.
@@ -88,7 +80,7 @@ namespace UnityEngine.InputSystem
                 {
                     continue;
                 }
-                var context = new CallbackContext(action, control);
+                var context = new CallbackContext();
                 if (control.isPressed)
                 {
                     action.performed?.Invoke(context);
@@ -112,18 +104,9 @@ namespace UnityEngine.InputSystem
             return false;
         }
 
-        /// <summary>What a performed or canceled callback receives: the action and the control that drove it.</summary>
+        /// <summary>What a performed or canceled callback receives (the plug-in reads nothing from it).</summary>
         public readonly struct CallbackContext
         {
-            internal CallbackContext(InputAction action, ButtonControl control)
-            {
-                this.action = action;
-                this.control = control;
-            }
-
-            public InputAction action { get; }
-
-            public ButtonControl control { get; }
         }
     }
 }

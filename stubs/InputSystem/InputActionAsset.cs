@@ -21,7 +21,7 @@ namespace UnityEngine.InputSystem
                     throw new InvalidOperationException("The asset already has a map '" + name + "'.");
                 }
             }
-            var added = new InputActionMap(this, name);
+            var added = new InputActionMap(name);
             _maps.Add(added);
             return added;
         }

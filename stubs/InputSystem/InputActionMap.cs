@@ -8,15 +8,12 @@ namespace UnityEngine.InputSystem
     {
         private readonly List<InputAction> _actions = new List<InputAction>();
 
-        internal InputActionMap(InputActionAsset asset, string name)
+        internal InputActionMap(string name)
         {
-            this.asset = asset;
             this.name = name;
         }
 
         public string name { get; }
-
-        public InputActionAsset asset { get; }
 
         internal IReadOnlyList<InputAction> actions => _actions;
 
@@ -31,7 +28,7 @@ namespace UnityEngine.InputSystem
             {
                 throw new InvalidOperationException("Map '" + this.name + "' already has an action '" + name + "'.");
             }
-            var action = new InputAction(this, name, type, binding);
+            var action = new InputAction(name, binding);
             _actions.Add(action);
             return action;
         }

@@ -5,6 +5,5 @@ namespace UnityEngine.InputSystem
     {
         Value,
         Button,
-        PassThrough,
     }
 }

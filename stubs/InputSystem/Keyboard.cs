@@ -5,8 +5,6 @@ namespace UnityEngine.InputSystem
 {
     public class Keyboard : InputDevice
     {
-        private static Keyboard s_current = new Keyboard();
-
         public Keyboard()
         {
             // Key names are the control names used in binding paths ("<Keyboard>/pageDown").
@@ -35,7 +33,7 @@ namespace UnityEngine.InputSystem
         }
 
         /// <summary>The keyboard in use (one is always attached here).</summary>
-        public static Keyboard current => s_current;
+        public static Keyboard current { get; } = new Keyboard();
 
         public override string layout => "Keyboard";
 
@@ -60,8 +58,5 @@ namespace UnityEngine.InputSystem
         public ButtonControl ctrlKey { get; }
         public ButtonControl altKey { get; }
         public ButtonControl shiftKey { get; }
-
-        /// <summary>Makes this keyboard the one Keyboard.current returns.</summary>
-        public void MakeCurrent() => s_current = this;
     }
 }

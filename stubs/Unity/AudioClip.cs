@@ -9,7 +9,6 @@ namespace UnityEngine
 
         public int samples { get; private set; }
         public int channels { get; private set; }
-        public int frequency { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -18,7 +17,6 @@ namespace UnityEngine
                 name = name,
                 samples = lengthSamples,
                 channels = channels,
-                frequency = frequency,
                 _data = new float[lengthSamples * channels],
             };
         }

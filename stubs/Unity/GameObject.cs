@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.GameObject: a named node of the scene holding components, active or not.
-using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 

@@ -55,8 +55,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object left, Object right) => !(left == right);
 
-        public static implicit operator bool(Object obj) => IsAlive(obj);
-
         public override bool Equals(object other) => other is Object obj ? this == obj : other is null && !IsAlive(this);
 
         public override int GetHashCode() => _instanceId;

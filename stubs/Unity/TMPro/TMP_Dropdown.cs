@@ -37,8 +37,6 @@ namespace TMPro
 
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
 
-        public bool IsExpanded { get; private set; }
-
         /// <summary>
         /// Setting a new index (clamped to the options) shows its option in the caption and raises
         /// onValueChanged. With no options there is nothing to choose.
@@ -70,14 +68,11 @@ namespace TMPro
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void Show()
         {
-            if (isActiveAndEnabled && IsInteractable())
-                IsExpanded = true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void Hide()
         {
-            IsExpanded = false;
         }
     }
 }

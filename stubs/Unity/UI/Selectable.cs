@@ -18,9 +18,6 @@ namespace UnityEngine.UI
 
         public bool interactable { get; set; } = true;
 
-        /// <summary>True while this control holds the selection.</summary>
-        internal bool hasSelection { get; private set; }
-
         public bool IsInteractable() => interactable;
 
         /// <summary>Selects this control through the current event system.</summary>
@@ -32,13 +29,11 @@ namespace UnityEngine.UI
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void OnSelect(BaseEventData eventData)
         {
-            hasSelection = true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void OnDeselect(BaseEventData eventData)
         {
-            hasSelection = false;
         }
 
         /// <summary>
