@@ -1,11 +1,11 @@
 using SultansGameAccessibility.Modules;
 using SultansGameAccessibility.Patches;
 using SultansGameAccessibility.Unity;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static SultansGameAccessibility.Tests.Ui;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -194,11 +194,9 @@ public sealed class CardBagTests : KeyboardTest
         // Only this screen's module takes part in the selection fan-out (cardBag is the 9th).
         SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, null!, null!, null!, module, null!,
             null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
-        EventSystem previousEvents = EventSystem.current;
-        Global previousGlobal = GameApplication.global;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             GameApplication.global = new Global();
             test(parts, new Bag());
         }
@@ -206,42 +204,10 @@ public sealed class CardBagTests : KeyboardTest
         {
             CardBagLifecyclePatch.Reset();
             SelectableSelectionPatch.Reset();
-            EventSystem.current = previousEvents;
-            GameApplication.global = previousGlobal;
         }
     }
 
-    /// <summary>Focuses the control and returns what that focus spoke, or null when it spoke nothing.</summary>
-    private static string? Said(PluginParts parts, Selectable control)
-    {
-        int before = parts.Spoken.Count;
-        control.Select();
-        return parts.Spoken.Count > before ? parts.Spoken[^1] : null;
-    }
-
-    /// <summary>Sends an arrow move to the focused control, as the event system does, and returns what was spoken.</summary>
-    private static string? Moved(PluginParts parts, MoveDirection direction)
-    {
-        int before = parts.Spoken.Count;
-        EventSystem.current.currentSelectedGameObject.GetComponent<Selectable>()
-            .OnMove(new AxisEventData(EventSystem.current) { moveDir = direction });
-        return parts.Spoken.Count > before ? parts.Spoken[^1] : null;
-    }
-
-    private static T Add<T>(Transform? parent, string name) where T : Component, new()
-    {
-        var component = new GameObject(name).AddComponent<T>();
-        if (parent != null) component.transform.SetParent(parent);
-        return component;
-    }
-
-    private static TMP_Text Label(Transform parent, string text)
-    {
-        TMP_Text label = Add<TextMeshProUGUI>(parent, "label");
-        label.text = text;
-        return label;
-    }
-
+    /// <summary>An unlabelled button, with the target's method as its click listener when one is given.</summary>
     private static Button AddButton(Transform? parent, string name, Component? target = null, string? method = null)
     {
         Button button = Add<Button>(parent, name);
@@ -277,9 +243,8 @@ public sealed class CardBagTests : KeyboardTest
                 BagButtonController owner = Add<BagButtonController>(Panel.transform, "bag button");
                 owner.handBagPanel = Panel;
                 owner.bagIndex = index;
-                owner.Title = Label(owner.transform, titles[index]);
-                owner.Dropdown = new GameObject("dropdown");
-                owner.Dropdown.transform.SetParent(owner.transform);
+                owner.Title = AddText(owner.transform, titles[index]);
+                owner.Dropdown = AddChild(owner.transform, "dropdown");
                 owner.Dropdown.SetActive(false);
                 Tags.Add(new[] { Tag(owner, "weapon", "Weapon"), Tag(owner, "coin", "Coin"), Tag(owner, "relic", "Relic") });
                 owner.GenerateToggles();
@@ -301,7 +266,7 @@ public sealed class CardBagTests : KeyboardTest
                 {
                     CardController card = Add<CardController>(hand.transform, name);
                     card.cardRender = card.gameObject.AddComponent<CardRender>();
-                    card.cardRender.text = Label(card.transform, name);
+                    card.cardRender.text = AddText(card.transform, name);
                     return card;
                 }));
             }
@@ -317,7 +282,7 @@ public sealed class CardBagTests : KeyboardTest
         private static Toggle Tag(BagButtonController owner, string type, string label)
         {
             Toggle tag = Add<Toggle>(owner.Dropdown.transform, type);
-            Label(tag.transform, label);
+            AddText(tag.transform, label);
             return tag;
         }
     }

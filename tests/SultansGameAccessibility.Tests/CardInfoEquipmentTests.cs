@@ -1,11 +1,11 @@
 using SultansGameAccessibility.Modules;
 using SultansGameAccessibility.Patches;
 using SultansGameAccessibility.Unity;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static SultansGameAccessibility.Tests.Ui;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -17,11 +17,9 @@ public sealed class CardInfoEquipmentTests : KeyboardTest
         PluginPatches.EnsureInstalled();
         var parts = new PluginParts();
         using Modules modules = BuildModules(parts);
-        InputManagerNew previousInput = GameApplication.input;
-        EventSystem previousEvents = EventSystem.current;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
             var panel = new GameObject("card info").AddComponent<CardInfoNewController>();
             panel.gameObject.SetActive(false);
@@ -29,10 +27,10 @@ public sealed class CardInfoEquipmentTests : KeyboardTest
             panel.Title = AddText(panel.transform, "Merchant");
             panel.RareText = AddText(panel.transform, "Silver");
             panel.Content = AddText(panel.transform, "A wealthy trader.");
-            AddChild<CardStateTagController>(panel.StateTagContainer = AddContainer(panel), "tired")
+            Add<CardStateTagController>(panel.StateTagContainer = AddContainer(panel), "tired")
                 .TagNode = new TagNode { tips = "Tired: loses a turn" };
             CardTagNewController tag = AddTag(panel, "Wealth", 3, "Wealth: grants coins");
-            AddChild<CardAttributeController>(panel.AttributeContainer = AddContainer(panel), "strength")
+            Add<CardAttributeController>(panel.AttributeContainer = AddContainer(panel), "strength")
                 .TagNode = new TagNode { tips = "Strength 2" };
             AddCard(panel.EquipContainer = AddContainer(panel), "Sword");
             AddSlot(panel.EquipSlotContainer = AddContainer(panel), "weapon", "Weapon slot", equipped: true);
@@ -53,34 +51,34 @@ public sealed class CardInfoEquipmentTests : KeyboardTest
             panel.Show(new Card());
             Assert.Equal(new[] { overview }, parts.Spoken);
 
-            tag.OnMove(Move(MoveDirection.Down));
+            Move(tag, MoveDirection.Down);
             Assert.Equal(items[0], parts.Spoken[^1]);
-            tag.OnMove(Move(MoveDirection.Up));
+            Move(tag, MoveDirection.Up);
             Assert.Equal(items[^1], parts.Spoken[^1]);
 
             // Another panel on top of the details: the move is not theirs to speak.
             var other = new GameObject("other").AddComponent<PanelBase>();
             input.activePanelManager.activeControlStack.Push(other);
-            tag.OnMove(Move(MoveDirection.Down));
+            Move(tag, MoveDirection.Down);
             Assert.Equal(3, parts.Spoken.Count);
             input.activePanelManager.activeControlStack.Pop();
 
             // The beginner guide took the focus; closing it gives the focus back to the panel.
             var guide = new GameObject("guide").AddComponent<BeginGuideController>();
-            var guideButton = AddChild<Button>(guide.transform, "next");
+            var guideButton = Add<Button>(guide.transform, "next");
             input.SetSelectionGameObject(guideButton.gameObject);
             guide.OnClose();
             Assert.Same(tag.gameObject, EventSystem.current.currentSelectedGameObject);
 
             panel.OnDeactive();
-            tag.OnMove(Move(MoveDirection.Down));
+            Move(tag, MoveDirection.Down);
             Assert.Equal(3, parts.Spoken.Count);
 
             panel.Show(new Card());
             Assert.Equal(overview, parts.Spoken[^1]);
             panel.OnClose();
             panel.gameObject.SetActive(true);
-            tag.OnMove(Move(MoveDirection.Down));
+            Move(tag, MoveDirection.Down);
             Assert.Equal(4, parts.Spoken.Count);
         }
         finally
@@ -88,8 +86,6 @@ public sealed class CardInfoEquipmentTests : KeyboardTest
             CardInfoLifecyclePatch.Reset();
             CardEquipmentAccessibilityPatch.Reset();
             SelectableSelectionPatch.Reset();
-            GameApplication.input = previousInput;
-            EventSystem.current = previousEvents;
         }
     }
 
@@ -99,13 +95,9 @@ public sealed class CardInfoEquipmentTests : KeyboardTest
         PluginPatches.EnsureInstalled();
         var parts = new PluginParts();
         using Modules modules = BuildModules(parts);
-        InputManagerNew previousInput = GameApplication.input;
-        Player previousPlayer = GameApplication.player;
-        GameController previousDesk = GameController.Inst;
-        EventSystem previousEvents = EventSystem.current;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
             var card = new Card();
             GameApplication.player = new Player();
@@ -135,9 +127,9 @@ public sealed class CardInfoEquipmentTests : KeyboardTest
                 parts.Text("card_equipment.mode.instructions"),
                 Slot("Weapon slot", "card_equipment.slot.equipped", "Sword")), parts.Spoken[^1]);
 
-            weapon.OnMove(Move(MoveDirection.Down));
+            Move(weapon, MoveDirection.Down);
             Assert.Equal(Slot("Armor slot", "card_equipment.slot.empty"), parts.Spoken[^1]);
-            armor.OnMove(Move(MoveDirection.Down));
+            Move(armor, MoveDirection.Down);
             Assert.Equal(Slot("Weapon slot", "card_equipment.slot.equipped", "Sword"), parts.Spoken[^1]);
 
             panel.ToggleEquip(weapon);
@@ -165,10 +157,6 @@ public sealed class CardInfoEquipmentTests : KeyboardTest
             CardInfoLifecyclePatch.Reset();
             CardEquipmentAccessibilityPatch.Reset();
             SelectableSelectionPatch.Reset();
-            GameApplication.input = previousInput;
-            GameApplication.player = previousPlayer;
-            GameController.Inst = previousDesk;
-            EventSystem.current = previousEvents;
         }
     }
 
@@ -196,28 +184,11 @@ public sealed class CardInfoEquipmentTests : KeyboardTest
         }
     }
 
-    private static AxisEventData Move(MoveDirection direction) =>
-        new(EventSystem.current) { moveDir = direction };
-
-    private static T AddChild<T>(Transform parent, string name) where T : Component, new()
-    {
-        var child = new GameObject(name).AddComponent<T>();
-        child.transform.SetParent(parent);
-        return child;
-    }
-
-    private static RectTransform AddContainer(Component panel) => AddChild<RectTransform>(panel.transform, "container");
-
-    private static TMP_Text AddText(Transform parent, string value)
-    {
-        var text = AddChild<TextMeshProUGUI>(parent, value);
-        text.text = value;
-        return text;
-    }
+    private static RectTransform AddContainer(Component panel) => Add<RectTransform>(panel.transform, "container");
 
     private static CardTagNewController AddTag(CardInfoNewController panel, string title, int value, string tips)
     {
-        var tag = AddChild<CardTagNewController>(panel.TagContainer = AddContainer(panel), title);
+        var tag = Add<CardTagNewController>(panel.TagContainer = AddContainer(panel), title);
         tag.TagNode = new TagNode { tips = tips };
         tag.TitleText = AddText(tag.transform, title + " " + value);
         tag.Value = value;
@@ -227,7 +198,7 @@ public sealed class CardInfoEquipmentTests : KeyboardTest
     /// <summary>A card on screen: its face shows the name, and the card knows its object.</summary>
     private static CardController AddCard(Transform parent, string name)
     {
-        var controller = AddChild<CardController>(parent, name);
+        var controller = Add<CardController>(parent, name);
         controller.card = new Card { data = new CardData { name = name } };
         controller.card.gameObject = controller.gameObject;
         controller.cardRender = controller.gameObject.AddComponent<CardRender>();
@@ -237,7 +208,7 @@ public sealed class CardInfoEquipmentTests : KeyboardTest
 
     private static CardEquipSlotController AddSlot(Transform parent, string type, string name, bool equipped)
     {
-        var slot = AddChild<CardEquipSlotController>(parent, type);
+        var slot = Add<CardEquipSlotController>(parent, type);
         slot.EquipType = type;
         slot.Equiped = equipped;
         slot.TipsHolder = slot.gameObject.AddComponent<TipsHolder>();

@@ -2,12 +2,12 @@ using SultansGameAccessibility.Audio;
 using SultansGameAccessibility.Modules;
 using SultansGameAccessibility.Patches;
 using SultansGameAccessibility.Unity;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
+using static SultansGameAccessibility.Tests.Ui;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -95,23 +95,23 @@ public sealed class DesktopTests : KeyboardTest
         desk.Controller.Start();
 
         desk.Select(desk.Banquet);
-        desk.Banquet.OnMove(desk.Move(MoveDirection.Right));
+        desk.Banquet.OnMove(Arrow(MoveDirection.Right));
         Assert.Equal(desk.HuntText, desk.Parts.Spoken[^1]);
         // Hunt was out of the camera's view: the camera pans to it.
         Assert.Equal(desk.Hunt.transform.position, desk.Camera.target);
-        desk.Hunt.OnMove(desk.Move(MoveDirection.Right));
+        desk.Hunt.OnMove(Arrow(MoveDirection.Right));
         Assert.Equal(desk.BanquetText, desk.Parts.Spoken[^1]);
-        desk.Banquet.OnMove(desk.Move(MoveDirection.Left));
+        desk.Banquet.OnMove(Arrow(MoveDirection.Left));
         Assert.Equal(desk.HuntText, desk.Parts.Spoken[^1]);
-        desk.Hunt.OnMove(desk.Move(MoveDirection.Down));
+        desk.Hunt.OnMove(Arrow(MoveDirection.Down));
         Assert.Equal(desk.VizierText, desk.Parts.Spoken[^1]);
 
         desk.Select(desk.Favour);
-        desk.Favour.OnMove(desk.Move(MoveDirection.Left));
+        desk.Favour.OnMove(Arrow(MoveDirection.Left));
         Assert.Equal(NativeButtonTextReader.JoinSections("7", "Gold"), desk.Parts.Spoken[^1]);
-        desk.Gold.OnMove(desk.Move(MoveDirection.Right));
+        desk.Gold.OnMove(Arrow(MoveDirection.Right));
         Assert.Equal(NativeButtonTextReader.JoinSections("5", "Favour with the court"), desk.Parts.Spoken[^1]);
-        desk.Favour.OnMove(desk.Move(MoveDirection.Down));
+        desk.Favour.OnMove(Arrow(MoveDirection.Down));
         Assert.Equal(desk.Overview, desk.Parts.Spoken[^1]);
     }
 
@@ -204,7 +204,6 @@ public sealed class DesktopTests : KeyboardTest
     public void BrowseCuePlaysBeforeAnEventCardAndARunningRiteOnce()
     {
         using var desk = new Desk();
-        string previousAssets = Application.streamingAssetsPath;
         string assets = Path.Combine(Path.GetTempPath(), "desk-cue-" + Guid.NewGuid().ToString("N"));
         try
         {
@@ -249,7 +248,6 @@ public sealed class DesktopTests : KeyboardTest
         }
         finally
         {
-            Application.streamingAssetsPath = previousAssets;
             Directory.Delete(assets, true);
         }
     }
@@ -260,34 +258,13 @@ public sealed class DesktopTests : KeyboardTest
         .Select(line => line.Split(" length=")[0])
         .ToList();
 
-    private static TextMeshProUGUI AddText(Transform parent, string text)
-    {
-        var label = new GameObject("label").AddComponent<TextMeshProUGUI>();
-        label.transform.SetParent(parent);
-        label.text = text;
-        return label;
-    }
-
-    private static Button AddButton(Transform parent, string label)
-    {
-        var button = new GameObject("button").AddComponent<Button>();
-        button.transform.SetParent(parent);
-        if (label.Length > 0) AddText(button.transform, label);
-        return button;
-    }
-
     /// <summary>
     /// The desk as the game builds it (overview, hand, status, rites, the eight commands, the ESC menu), with
     /// the desk module built and configured as Plugin.Load does; Dispose puts every static back.
     /// </summary>
     private sealed class Desk : IDisposable
     {
-        private readonly InputManagerNew _previousInput = GameApplication.input;
-        private readonly Player _previousPlayer = GameApplication.player;
-        private readonly DataPool _previousData = GameApplication.datapool;
-        private readonly SelectionManager _previousSelection = GameApplication.selection;
-        private readonly EventSystem _previousEvents = EventSystem.current;
-        private readonly GameController _previousDesk = GameController.Inst;
+        private readonly HostStatics _host = new();
         private readonly CardStackSplitAccessibilityModule _cardStackSplit;
         private readonly DesktopAccessibilityModule _module;
 
@@ -318,9 +295,8 @@ public sealed class DesktopTests : KeyboardTest
             SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, null!, null!, _module, null!,
                 null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
 
-            var events = EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             Input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
-            GameApplication.selection = new SelectionManager { eventSystem = events };
+            GameApplication.selection = new SelectionManager { eventSystem = _host.Events };
             var player = GameApplication.player = new Player();
             GameApplication.datapool = new DataPool();
             GameApplication.datapool.translations["CARD_RARE_3"] = "Silver";
@@ -330,16 +306,15 @@ public sealed class DesktopTests : KeyboardTest
             Controller = new GameObject("desk").AddComponent<GameController>();
             Transform root = Controller.transform;
             Input.activePanelManager.activeControlStack.Push(Controller);
-            Menu = Child<ESCGameController>(root, "menu");
+            Menu = Add<ESCGameController>(root, "menu");
             Menu.gameObject.SetActive(false);
             Controller.escGameController = Menu;
-            OverviewControl = Child<Selectable>(root, "overview");
+            OverviewControl = Add<Selectable>(root, "overview");
             Controller.firstFocusGameObject = OverviewControl.gameObject;
             Controller.roundNumber = AddText(root, "12");
-            Controller.cardDropManager = Child<CardDropManager>(root, "drop");
+            Controller.cardDropManager = Add<CardDropManager>(root, "drop");
 
-            Controller.hand = new GameObject("hand").transform;
-            Controller.hand.SetParent(root);
+            Controller.hand = AddChild(root, "hand").transform;
             Vizier = AddCard("Vizier", 1, new CardData { rare = 3 });
             Rose = AddCard("Rose", 2, new CardData { rare = 2, card_vanishing = 10 });
             Rose.card.count = 3;
@@ -347,13 +322,12 @@ public sealed class DesktopTests : KeyboardTest
             Rose.interactable = false;
             Controller.currentSudanCards.Add(Rose.card);
 
-            Controller.prestigeContainer = new GameObject("status").transform;
-            Controller.prestigeContainer.SetParent(root);
+            Controller.prestigeContainer = AddChild(root, "status").transform;
             Favour = AddStatus(1, "5");
             Gold = AddStatus(2, "7");
 
-            Controller.mapController = Child<MapController>(root, "map");
-            Camera = Controller.mapController.cameraController = Child<DesktopCameraController>(root, "camera");
+            Controller.mapController = Add<MapController>(root, "map");
+            Camera = Controller.mapController.cameraController = Add<DesktopCameraController>(root, "camera");
             Banquet = AddRite("Banquet", 11, new RiteData { round_number = 3 });
             Hunt = AddRite("Hunt", 12, new RiteData { waiting_round = 2 });
             Hunt.render.Life = AddText(Hunt.transform, "2");
@@ -361,23 +335,23 @@ public sealed class DesktopTests : KeyboardTest
             Controller.mapController.viewRites.Add(Banquet);
 
             // The eight commands, found by the scene's listeners or by the desk's fields.
-            var notes = Controller.noteListController = Child<NoteListController>(root, "notes");
-            var bag = Controller.handBagPanel = Child<HandBagPanelController>(root, "bag panel");
+            var notes = Controller.noteListController = Add<NoteListController>(root, "notes");
+            var bag = Controller.handBagPanel = Add<HandBagPanelController>(root, "bag panel");
             bag.gameObject.SetActive(false);
-            var help = Child<HelpPanelController>(root, "help panel");
+            var help = Add<HelpPanelController>(root, "help panel");
             help.gameObject.SetActive(false);
-            Button story = Command(root, "", Controller, "ShowStory");
+            Button story = Command(root, null, Controller, "ShowStory");
             Button sudanBox = Command(root, "4", Controller, "ShowSudanBox");
-            Button showNotes = AddButton(notes.transform, "");
+            Button showNotes = AddButton(notes.transform, null);
             notes.ShowBtn = showNotes.gameObject;
             notes.NoteCount = AddText(showNotes.transform, "3");
-            Button showBag = Command(root, "", bag, "Show");
-            Button previous = Command(root, "", Controller, "OnPrevRound");
+            Button showBag = Command(root, null, bag, "Show");
+            Button previous = Command(root, null, Controller, "OnPrevRound");
             previous.interactable = false;
             Button nextDay = Command(root, "End the day", Controller, "OnNextRound");
             Controller.NextDay_Day = nextDay.gameObject;
-            Button showHelp = Command(root, "", help, "OnShow");
-            Button menu = Command(root, "", Controller, "ShowMenu");
+            Button showHelp = Command(root, null, help, "OnShow");
+            Button menu = Command(root, null, Controller, "ShowMenu");
             Commands = new[] { story, sudanBox, showNotes, showBag, previous, nextDay, showHelp, menu };
         }
 
@@ -402,31 +376,16 @@ public sealed class DesktopTests : KeyboardTest
 
         public void Select(Component control) => Input.SetSelectionGameObject(control.gameObject);
 
-        public AxisEventData Move(MoveDirection direction) =>
-            new AxisEventData(EventSystem.current) { moveDir = direction };
-
         public void Dispose()
         {
             DesktopLifecyclePatch.Reset();
             SelectableSelectionPatch.Reset();
             _module.Dispose();
             _cardStackSplit.Dispose();
-            GameApplication.input = _previousInput;
-            GameApplication.player = _previousPlayer;
-            GameApplication.datapool = _previousData;
-            GameApplication.selection = _previousSelection;
-            EventSystem.current = _previousEvents;
-            GameController.Inst = _previousDesk;
+            _host.Dispose();
         }
 
-        private static T Child<T>(Transform parent, string name) where T : Component, new()
-        {
-            var child = new GameObject(name).AddComponent<T>();
-            child.transform.SetParent(parent);
-            return child;
-        }
-
-        private static Button Command(Transform parent, string label, UnityEngine.Object target, string method)
+        private static Button Command(Transform parent, string? label, UnityEngine.Object target, string method)
         {
             Button button = AddButton(parent, label);
             button.onClick.AddPersistentListener(target, method);
@@ -435,7 +394,7 @@ public sealed class DesktopTests : KeyboardTest
 
         private CardController AddCard(string name, int uid, CardData data)
         {
-            var card = Child<CardController>(Controller.hand, name);
+            var card = Add<CardController>(Controller.hand, name);
             card.controller = Controller;
             card.cardRender = card.gameObject.AddComponent<CardRender>();
             card.cardRender.text = AddText(card.transform, name);
@@ -446,7 +405,7 @@ public sealed class DesktopTests : KeyboardTest
 
         private PrestigeItemController AddStatus(int counter, string value)
         {
-            var item = Child<PrestigeItemController>(Controller.prestigeContainer, "status " + counter);
+            var item = Add<PrestigeItemController>(Controller.prestigeContainer, "status " + counter);
             item.counter_id = counter;
             item.Count = AddText(item.transform, value);
             return item;
@@ -454,7 +413,7 @@ public sealed class DesktopTests : KeyboardTest
 
         private RiteController AddRite(string name, int id, RiteData data)
         {
-            var rite = Child<RiteController>(Controller.mapController.transform, name);
+            var rite = Add<RiteController>(Controller.mapController.transform, name);
             rite.controller = Controller;
             rite.render = rite.gameObject.AddComponent<RiteRender>();
             rite.render.Title = AddText(rite.transform, name);

@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static SultansGameAccessibility.Tests.Ui;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -21,20 +22,16 @@ public sealed class DialogTests : KeyboardTest
         // Only this screen's module takes part in the selection fan-out (changeName is the 6th).
         SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, module, null!, null!, null!, null!,
             null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
-        InputManagerNew previousInput = GameApplication.input;
-        DataPool previousData = GameApplication.datapool;
-        EventSystem previousEvents = EventSystem.current;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
             GameApplication.datapool = new DataPool();
             GameApplication.datapool.translations["PROMPT_CHANGE_NAME_INPUT_PLACEHOLDER"] = "Enter a name";
             var dialog = new GameObject("rename").AddComponent<PromptChangeNameController>();
             dialog.gameObject.SetActive(false);
             dialog.Prompt = AddText(dialog.transform, "Rename your character");
-            dialog.Input = new GameObject("field").AddComponent<TMP_InputField>();
-            dialog.Input.transform.SetParent(dialog.transform);
+            dialog.Input = Add<TMP_InputField>(dialog.transform, "field");
             dialog.IllegalTips = AddText(dialog.transform, "The name may not be empty.");
             dialog.Confirm = AddButton(dialog.transform, "OK");
             dialog.Cancel = AddButton(dialog.transform, null);
@@ -83,9 +80,6 @@ public sealed class DialogTests : KeyboardTest
         {
             ChangeNameAccessibilityPatch.Reset();
             SelectableSelectionPatch.Reset();
-            GameApplication.input = previousInput;
-            GameApplication.datapool = previousData;
-            EventSystem.current = previousEvents;
         }
     }
 
@@ -206,8 +200,7 @@ public sealed class DialogTests : KeyboardTest
     /// </summary>
     private sealed class ArchiveScreen : IDisposable
     {
-        private readonly InputManagerNew _previousInput = GameApplication.input;
-        private readonly EventSystem _previousEvents = EventSystem.current;
+        private readonly HostStatics _host = new();
         private readonly UserArchiveAccessibilityModule _archiveModule;
         private readonly ConfirmDialogAccessibilityModule _confirmModule;
 
@@ -220,7 +213,6 @@ public sealed class DialogTests : KeyboardTest
             // userArchive and confirmDialog are the 15th and 16th in the selection fan-out.
             SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, null!, null!, null!, null!, null!,
                 null!, null!, null!, null!, _archiveModule, _confirmModule, null!, null!, null!, null!, null!);
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             Input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
 
             Archive = new GameObject("archive").AddComponent<UserArchiveController>();
@@ -228,9 +220,8 @@ public sealed class DialogTests : KeyboardTest
             Archive.Title = AddText(Archive.transform, "Your saves");
             Archive.Desc = AddText(Archive.transform, "Pick a save.");
 
-            Filled = AddSlot(Archive.transform);
-            Filled.Content = new GameObject("content");
-            Filled.Content.transform.SetParent(Filled.transform);
+            Filled = Add<UserArchiveItemController>(Archive.transform, "slot");
+            Filled.Content = AddChild(Filled.transform, "content");
             Filled.TextNo = AddText(Filled.Content.transform, "1");
             Filled.TextName = AddText(Filled.Content.transform, "Palace");
             Filled.TextDesc = AddText(Filled.Content.transform, "Day 3\t\tGold 40");
@@ -238,14 +229,12 @@ public sealed class DialogTests : KeyboardTest
             Rename = AddButton(Filled.transform, null);
             Rename.onClick.AddPersistentListener(Filled, nameof(UserArchiveItemController.OnModifyName));
 
-            Empty = AddSlot(Archive.transform);
+            Empty = Add<UserArchiveItemController>(Archive.transform, "slot");
             Empty.EmptyContent = AddText(Empty.transform, "Empty slot").gameObject;
 
-            var nameInput = new GameObject("name input").AddComponent<UserArchiveNameInputController>();
-            nameInput.transform.SetParent(Archive.transform);
+            var nameInput = Add<UserArchiveNameInputController>(Archive.transform, "name input");
             nameInput.gameObject.SetActive(false);
-            nameInput.Input = new GameObject("field").AddComponent<TMP_InputField>();
-            nameInput.Input.transform.SetParent(nameInput.transform);
+            nameInput.Input = Add<TMP_InputField>(nameInput.transform, "field");
             nameInput.Confirm = AddButton(nameInput.transform, "OK");
             nameInput.Cancel = AddButton(nameInput.transform, null);
             Archive.NameInputController = nameInput;
@@ -264,46 +253,17 @@ public sealed class DialogTests : KeyboardTest
             SelectableSelectionPatch.Reset();
             _archiveModule.Dispose();
             _confirmModule.Dispose();
-            GameApplication.input = _previousInput;
-            EventSystem.current = _previousEvents;
-        }
-
-        private static UserArchiveItemController AddSlot(Transform parent)
-        {
-            var slot = new GameObject("slot").AddComponent<UserArchiveItemController>();
-            slot.transform.SetParent(parent);
-            return slot;
+            _host.Dispose();
         }
     }
 
     private static ConfirmController AddConfirmation(Transform? parent)
     {
-        var confirm = new GameObject("confirm").AddComponent<ConfirmController>();
-        if (parent is not null) confirm.transform.SetParent(parent);
+        var confirm = Add<ConfirmController>(parent, "confirm");
         confirm.gameObject.SetActive(false);
         confirm.Content = AddText(confirm.transform, "");
         confirm.ConfirmText = AddButton(confirm.transform, "Yes").GetComponentInChildren<TMP_Text>(true);
         confirm.CancelText = AddButton(confirm.transform, "No").GetComponentInChildren<TMP_Text>(true);
         return confirm;
-    }
-
-    private static void Move(Selectable from, MoveDirection direction) =>
-        from.OnMove(new AxisEventData(EventSystem.current) { moveDir = direction });
-
-    private static TMP_Text AddText(Transform parent, string value)
-    {
-        var text = new GameObject(value).AddComponent<TextMeshProUGUI>();
-        text.transform.SetParent(parent);
-        text.text = value;
-        return text;
-    }
-
-    /// <summary>A button with a label, or an icon-only button when the label is null.</summary>
-    private static Button AddButton(Transform? parent, string? label)
-    {
-        var button = new GameObject(label ?? "icon").AddComponent<Button>();
-        if (parent is not null) button.transform.SetParent(parent);
-        if (label is not null) AddText(button.transform, label);
-        return button;
     }
 }

@@ -1,11 +1,10 @@
 using SultansGameAccessibility.Modules;
 using SultansGameAccessibility.Patches;
 using SultansGameAccessibility.Unity;
-using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static SultansGameAccessibility.Tests.Ui;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -21,12 +20,9 @@ public sealed class DifficultyTests : KeyboardTest
         // Only this screen's module takes part in the selection fan-out (difficulty is the 7th).
         SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, null!, module, null!, null!, null!,
             null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
-        InputManagerNew previousInput = GameApplication.input;
-        DataPool previousData = GameApplication.datapool;
-        EventSystem previousEvents = EventSystem.current;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
             GameApplication.datapool = new DataPool();
             GameApplication.datapool.translations["DIFFICULTY_CHOOSE_TITLE"] = "Choose a narrator";
@@ -39,8 +35,7 @@ public sealed class DifficultyTests : KeyboardTest
             panel.DifficultyDesc = AddText(panel.transform, "A fair game.");
             DifficultyItemController sultan = AddNarrator(panel.transform, "Sultan");
             DifficultyItemController vizier = AddNarrator(panel.transform, "Vizier");
-            panel.ConfirmButton = new GameObject("confirm").AddComponent<Button>();
-            panel.ConfirmButton.transform.SetParent(panel.transform);
+            panel.ConfirmButton = Add<Button>(panel.transform, "confirm");
 
             input.SetSelectionGameObject(sultan.gameObject);
             desk.ShowDifficulty();
@@ -72,24 +67,12 @@ public sealed class DifficultyTests : KeyboardTest
         {
             DifficultyAccessibilityPatch.Reset();
             SelectableSelectionPatch.Reset();
-            GameApplication.input = previousInput;
-            GameApplication.datapool = previousData;
-            EventSystem.current = previousEvents;
         }
-    }
-
-    private static TMP_Text AddText(Transform parent, string value)
-    {
-        var text = new GameObject(value).AddComponent<TextMeshProUGUI>();
-        text.transform.SetParent(parent);
-        text.text = value;
-        return text;
     }
 
     private static DifficultyItemController AddNarrator(Transform parent, string name)
     {
-        var narrator = new GameObject(name).AddComponent<DifficultyItemController>();
-        narrator.transform.SetParent(parent);
+        var narrator = Add<DifficultyItemController>(parent, name);
         narrator.toggle = narrator.gameObject.AddComponent<Toggle>();
         narrator.text = AddText(narrator.transform, name);
         return narrator;

@@ -1,11 +1,10 @@
 using SultansGameAccessibility.Modules;
 using SultansGameAccessibility.Patches;
 using SultansGameAccessibility.Unity;
-using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static SultansGameAccessibility.Tests.Ui;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -21,11 +20,9 @@ public class EscGameMenuTests
         // Only this screen's module takes part in the selection fan-out (escGameMenu is the 14th).
         SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, null!, null!, null!, null!, null!,
             null!, null!, null!, module, null!, null!, null!, null!, null!, null!, null!);
-        InputManagerNew previousInput = GameApplication.input;
-        EventSystem previousEvents = EventSystem.current;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
             var desk = new GameObject("desk").AddComponent<GameController>();
             var menu = new GameObject("menu").AddComponent<ESCGameController>();
@@ -53,18 +50,6 @@ public class EscGameMenuTests
         {
             EscGameMenuLifecyclePatch.Reset();
             SelectableSelectionPatch.Reset();
-            GameApplication.input = previousInput;
-            EventSystem.current = previousEvents;
         }
-    }
-
-    private static Button AddButton(Transform parent, string label)
-    {
-        var button = new GameObject(label).AddComponent<Button>();
-        button.transform.SetParent(parent);
-        var text = new GameObject("label").AddComponent<TextMeshProUGUI>();
-        text.transform.SetParent(button.transform);
-        text.text = label;
-        return button;
     }
 }

@@ -1,11 +1,11 @@
 using SultansGameAccessibility.Modules;
 using SultansGameAccessibility.Patches;
 using SultansGameAccessibility.Unity;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static SultansGameAccessibility.Tests.Ui;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -21,10 +21,10 @@ public sealed class GameEndAndSudanTests : KeyboardTest
         // Only this screen's module takes part in the selection fan-out (gameEnd is the 20th).
         SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, null!, null!, null!, null!, null!,
             null!, null!, null!, null!, null!, null!, null!, null!, null!, module, null!);
-        EventSystem previousEvents = EventSystem.current;
+        using var host = new HostStatics();
         try
         {
-            EventSystem events = EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
+            EventSystem events = host.Events;
             var end = new GameObject("over").AddComponent<OverNewController>();
             var opening = end.overNewStep1Controller = AddStep<OverNewStep1Controller>(end.transform);
             opening.Name = AddText(opening.transform, "The Sultan's end");
@@ -35,8 +35,7 @@ public sealed class GameEndAndSudanTests : KeyboardTest
             story.StoryTitle = AddText(story.transform, "Your story");
             story.StoryText = AddText(story.transform, "You served the Sultan.");
             Button next = AddButton(story.transform, "Continue");
-            story.AfterStoryContainer = new GameObject("pages").AddComponent<RectTransform>();
-            story.AfterStoryContainer.SetParent(story.transform);
+            story.AfterStoryContainer = Add<RectTransform>(story.transform, "pages");
             foreach (string page in new[] { "Your wife fled.", "Your son rose." })
             {
                 GameObject item = AddChild(story.AfterStoryContainer, page);
@@ -89,7 +88,6 @@ public sealed class GameEndAndSudanTests : KeyboardTest
         {
             GameEndAccessibilityPatch.Reset();
             SelectableSelectionPatch.Reset();
-            EventSystem.current = previousEvents;
         }
     }
 
@@ -134,10 +132,7 @@ public sealed class GameEndAndSudanTests : KeyboardTest
         var parts = new PluginParts();
         using var module = new SudanProgressAccessibilityModule(parts.Localization, parts.Speech, parts.Diagnostic);
         SudanProgressAccessibilityPatch.Configure(module);
-        InputManagerNew previousInput = GameApplication.input;
-        Player previousPlayer = GameApplication.player;
-        DataPool previousData = GameApplication.datapool;
-        GameController previousDesk = GameController.Inst;
+        using var host = new HostStatics();
         try
         {
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
@@ -187,10 +182,6 @@ public sealed class GameEndAndSudanTests : KeyboardTest
         finally
         {
             SudanProgressAccessibilityPatch.Reset();
-            GameApplication.input = previousInput;
-            GameApplication.player = previousPlayer;
-            GameApplication.datapool = previousData;
-            GameController.Inst = previousDesk;
         }
     }
 
@@ -204,12 +195,10 @@ public sealed class GameEndAndSudanTests : KeyboardTest
         // Only this screen's module takes part in the selection fan-out (sudanRedraw is the 4th).
         SelectableSelectionPatch.Configure(null!, null!, null!, module, null!, null!, null!, null!, null!, null!,
             null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
-        InputManagerNew previousInput = GameApplication.input;
-        GameController previousDesk = GameController.Inst;
-        EventSystem previousEvents = EventSystem.current;
+        using var host = new HostStatics();
         try
         {
-            EventSystem events = EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
+            EventSystem events = host.Events;
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
             var desk = GameController.Inst = new GameObject("desk").AddComponent<GameController>();
             var dropper = new GameObject("redraw").AddComponent<WizardRedrawDropper>();
@@ -228,14 +217,14 @@ public sealed class GameEndAndSudanTests : KeyboardTest
                 Selection(parts, "War", 4),
             }, parts.Spoken);
 
-            var up = new AxisEventData(events) { moveDir = MoveDirection.Up };
+            var up = Arrow(MoveDirection.Up);
             war.OnMove(up);
             Assert.True(up.used);
             Assert.Same(war.gameObject, events.currentSelectedGameObject);
 
             dropper.OnDeactive();
             dropper.gameObject.SetActive(true);
-            war.OnMove(new AxisEventData(events) { moveDir = MoveDirection.Up });
+            Move(war, MoveDirection.Up);
             Assert.Same(plague.gameObject, events.currentSelectedGameObject);
             Assert.Equal(2, parts.Spoken.Count);
         }
@@ -243,9 +232,6 @@ public sealed class GameEndAndSudanTests : KeyboardTest
         {
             SudanRedrawAccessibilityPatch.Reset();
             SelectableSelectionPatch.Reset();
-            GameApplication.input = previousInput;
-            GameController.Inst = previousDesk;
-            EventSystem.current = previousEvents;
         }
     }
 
@@ -275,26 +261,5 @@ public sealed class GameEndAndSudanTests : KeyboardTest
         GameObject step = AddChild(parent, typeof(T).Name);
         step.SetActive(false);
         return step.AddComponent<T>();
-    }
-
-    private static GameObject AddChild(Transform parent, string name)
-    {
-        var child = new GameObject(name);
-        child.transform.SetParent(parent);
-        return child;
-    }
-
-    private static TMP_Text AddText(Transform parent, string text)
-    {
-        var label = AddChild(parent, text).AddComponent<TextMeshProUGUI>();
-        label.text = text;
-        return label;
-    }
-
-    private static Button AddButton(Transform parent, string label)
-    {
-        var button = AddChild(parent, label).AddComponent<Button>();
-        AddText(button.transform, label);
-        return button;
     }
 }

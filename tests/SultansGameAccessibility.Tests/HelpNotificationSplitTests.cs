@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static SultansGameAccessibility.Tests.Ui;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -18,16 +19,16 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
         var parts = new PluginParts();
         using var module = new HelpPanelAccessibilityModule(parts.Localization, parts.Speech, parts.Diagnostic);
         HelpPanelAccessibilityPatch.Configure(module);
-        DataPool previousData = GameApplication.datapool;
+        using var host = new HostStatics();
         try
         {
             GameApplication.datapool = new DataPool();
             GameApplication.datapool.translations["MAIN_HELP_STORY_PROMPT"] = "Stories unfold here.";
             GameApplication.datapool.translations["MAIN_HELP_BAG_PROMPT"] = "Your bag holds your cards.";
             var desk = new GameObject("desk").AddComponent<GameController>();
-            GameObject overlay = Child(desk.transform, "overlay");
+            GameObject overlay = AddChild(desk.transform, "overlay");
             overlay.SetActive(false);
-            desk.HelpBtn = Child(desk.transform, "help");
+            desk.HelpBtn = AddChild(desk.transform, "help");
             Button button = desk.HelpBtn.AddComponent<Button>();
             // The scene's own listener shows the overlay.
             button.onClick.AddPersistentListener(overlay, "SetActive", true);
@@ -45,7 +46,6 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
         finally
         {
             HelpPanelAccessibilityPatch.Reset();
-            GameApplication.datapool = previousData;
         }
     }
 
@@ -56,7 +56,7 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
         var parts = new PluginParts();
         using var module = new HelpPanelAccessibilityModule(parts.Localization, parts.Speech, parts.Diagnostic);
         HelpPanelAccessibilityPatch.Configure(module);
-        DataPool previousData = GameApplication.datapool;
+        using var host = new HostStatics();
         try
         {
             GameApplication.datapool = new DataPool();
@@ -94,7 +94,6 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
         finally
         {
             HelpPanelAccessibilityPatch.Reset();
-            GameApplication.datapool = previousData;
         }
 
         static string Page(PluginParts parts, int number, string text) => NativeButtonTextReader.JoinSections(
@@ -111,12 +110,9 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
         // Only this screen's module takes part in the selection fan-out (notification is the 13th).
         SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, null!, null!, null!, null!, null!,
             null!, null!, module, null!, null!, null!, null!, null!, null!, null!, null!);
-        InputManagerNew previousInput = GameApplication.input;
-        EventSystem previousEvents = EventSystem.current;
-        GameController previousDesk = GameController.Inst;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
             NoteListController history = AddHistory(out GameController desk);
             NoteItemController gold = AddNote(history, "You gained 5 gold.");
@@ -156,9 +152,6 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
         {
             NotificationLifecyclePatch.Reset();
             SelectableSelectionPatch.Reset();
-            GameApplication.input = previousInput;
-            EventSystem.current = previousEvents;
-            GameController.Inst = previousDesk;
         }
     }
 
@@ -169,7 +162,7 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
         var parts = new PluginParts();
         using var module = new NotificationAccessibilityModule(parts.Localization, parts.Speech, parts.Diagnostic);
         NotificationLifecyclePatch.Configure(module);
-        GameController previousDesk = GameController.Inst;
+        using var host = new HostStatics();
         try
         {
             NoteListController history = AddHistory(out GameController desk);
@@ -195,7 +188,6 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
         finally
         {
             NotificationLifecyclePatch.Reset();
-            GameController.Inst = previousDesk;
         }
     }
 
@@ -208,7 +200,7 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
         CardStoryBubbleNarrationPatch.Configure(module);
         RiteStoryBubbleNarrationPatch.Configure(module);
         ThinkStoryBubbleNarrationPatch.Configure(module);
-        Player previousPlayer = GameApplication.player;
+        using var host = new HostStatics();
         try
         {
             var card = new GameObject("card").AddComponent<CardController>();
@@ -238,7 +230,6 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
             CardStoryBubbleNarrationPatch.Reset();
             RiteStoryBubbleNarrationPatch.Reset();
             ThinkStoryBubbleNarrationPatch.Reset();
-            GameApplication.player = previousPlayer;
         }
     }
 
@@ -255,15 +246,12 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
         // Only the desk takes part in the selection fan-out (desktop is the 8th).
         SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, null!, null!, desktop, null!, null!,
             null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
-        InputManagerNew previousInput = GameApplication.input;
-        EventSystem previousEvents = EventSystem.current;
-        GameController previousDesk = GameController.Inst;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
             var desk = new GameObject("desk").AddComponent<GameController>();
-            desk.hand = Child(desk.transform, "hand").transform;
+            desk.hand = AddChild(desk.transform, "hand").transform;
             CardController stack = AddCard(desk, "Sword", id: 5, count: 3);
             CardController single = AddCard(desk, "Sword", id: 5, count: 1);
             CardController coin = AddCard(desk, "Coin", id: 6, count: 1);
@@ -307,9 +295,6 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
             DesktopLifecyclePatch.Reset();
             CardStackSplitAccessibilityPatch.Reset();
             SelectableSelectionPatch.Reset();
-            GameApplication.input = previousInput;
-            EventSystem.current = previousEvents;
-            GameController.Inst = previousDesk;
         }
     }
 
@@ -320,12 +305,9 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
         Release(Keys.enterKey);
     }
 
-    private static void Move(CardController card, MoveDirection direction) =>
-        card.OnMove(new AxisEventData(EventSystem.current) { moveDir = direction });
-
     private static CardController AddCard(GameController desk, string name, int id, int count)
     {
-        var card = Child(desk.hand, name).AddComponent<CardController>();
+        var card = Add<CardController>(desk.hand, name);
         card.card = new Card { id = id, uid = id * 10 + count, count = count };
         card.cardRender = card.gameObject.AddComponent<CardRender>();
         card.cardRender.text = AddText(card.transform, name);
@@ -335,7 +317,7 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
     /// <summary>A hidden story bubble and its text.</summary>
     private static (GameObject Bubble, TMP_Text Text) AddBubble(Transform owner)
     {
-        GameObject bubble = Child(owner, "pop");
+        GameObject bubble = AddChild(owner, "pop");
         TMP_Text text = AddText(bubble.transform, string.Empty);
         bubble.SetActive(false);
         return (bubble, text);
@@ -345,33 +327,18 @@ public sealed class HelpNotificationSplitTests : KeyboardTest
     private static NoteListController AddHistory(out GameController desk)
     {
         desk = new GameObject("desk").AddComponent<GameController>();
-        var history = Child(desk.transform, "notes").AddComponent<NoteListController>();
+        var history = Add<NoteListController>(desk.transform, "notes");
         desk.noteListController = history;
-        history.NoteContainer = Child(history.transform, "container").transform;
-        history.CloseBtn = Child(history.transform, "close");
+        history.NoteContainer = AddChild(history.transform, "container").transform;
+        history.CloseBtn = AddChild(history.transform, "close");
         history.CloseBtn.SetActive(false);
         return history;
     }
 
     private static NoteItemController AddNote(NoteListController history, string text)
     {
-        var item = Child(history.NoteContainer, "note").AddComponent<NoteItemController>();
+        var item = Add<NoteItemController>(history.NoteContainer, "note");
         item.Text = AddText(item.transform, text);
         return item;
-    }
-
-    private static GameObject Child(Transform parent, string name)
-    {
-        var child = new GameObject(name);
-        child.transform.SetParent(parent);
-        return child;
-    }
-
-    private static TMP_Text AddText(Transform parent, string value)
-    {
-        var text = new GameObject(value).AddComponent<TextMeshProUGUI>();
-        text.transform.SetParent(parent);
-        text.text = value;
-        return text;
     }
 }

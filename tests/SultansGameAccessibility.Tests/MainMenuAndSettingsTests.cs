@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static SultansGameAccessibility.Tests.Ui;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -15,10 +16,7 @@ public sealed class MainMenuAndSettingsTests : IDisposable
     private readonly MainMenuAccessibilityModule _mainMenu;
     private readonly MainMenuNoticeNarrationModule _notice;
     private readonly SettingsAccessibilityModule _settings;
-    private readonly InputManagerNew _previousInput = GameApplication.input;
-    private readonly SelectionManager _previousSelection = GameApplication.selection;
-    private readonly DataPool _previousData = GameApplication.datapool;
-    private readonly EventSystem _previousEvents = EventSystem.current;
+    private readonly HostStatics _host = new();
 
     public MainMenuAndSettingsTests()
     {
@@ -31,7 +29,6 @@ public sealed class MainMenuAndSettingsTests : IDisposable
         SettingsLifecyclePatch.Configure(_settings);
         SelectableSelectionPatch.Configure(_mainMenu, _settings, null!, null!, null!, null!, null!, null!, null!,
             null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
-        EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
         GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
         GameApplication.selection = new SelectionManager { eventSystem = EventSystem.current };
         GameApplication.datapool = new DataPool();
@@ -45,10 +42,7 @@ public sealed class MainMenuAndSettingsTests : IDisposable
         _mainMenu.Dispose();
         _notice.Dispose();
         _settings.Dispose();
-        GameApplication.input = _previousInput;
-        GameApplication.selection = _previousSelection;
-        GameApplication.datapool = _previousData;
-        EventSystem.current = _previousEvents;
+        _host.Dispose();
     }
 
     private IReadOnlyList<string> Spoken => _parts.Spoken;
@@ -61,8 +55,7 @@ public sealed class MainMenuAndSettingsTests : IDisposable
         GameApplication.datapool.translations["MOD_TITLE"] = "Mods";
         GameApplication.datapool.translations["SETTINGS"] = "Options";
         Menu menu = BuildMenu("New game", null, "Gallery", "Quit", null, null, null);
-        var mask = new GameObject("mask").AddComponent<PanelBase>();
-        mask.transform.SetParent(menu.Controller.transform);
+        var mask = Add<PanelBase>(menu.Controller.transform, "mask");
         menu.Controller.GlobalMask = mask.gameObject;
         menu.Quit.interactable = false;
         Select(menu.Story);
@@ -177,8 +170,8 @@ public sealed class MainMenuAndSettingsTests : IDisposable
 
         // The open list's rows live outside the settings screen.
         var list = new GameObject("Dropdown List");
-        Toggle english = AddToggle(list.transform, "English");
-        Toggle french = AddToggle(list.transform, "Français");
+        Toggle english = AddControl<Toggle>(list.transform, "English");
+        Toggle french = AddControl<Toggle>(list.transform, "Français");
         Select(language);
         language.OnSubmit(new BaseEventData(EventSystem.current));
         Select(english);
@@ -216,8 +209,7 @@ public sealed class MainMenuAndSettingsTests : IDisposable
     private static Menu BuildMenu(params string?[] labels)
     {
         var controller = new GameObject("start").AddComponent<StartController>();
-        var buttons = new GameObject("buttons");
-        buttons.transform.SetParent(controller.transform);
+        var buttons = AddChild(controller.transform, "buttons");
         Button[] b = labels.Select(label => AddButton(buttons.transform, label)).ToArray();
         var menu = new Menu(controller, b[0], b[1], b[2], b[3], b[4], b[5], b[6]);
         controller.NewGame = menu.Story.gameObject;
@@ -229,8 +221,7 @@ public sealed class MainMenuAndSettingsTests : IDisposable
         Link(menu.Mod, right: menu.Settings);
         Link(menu.Settings, right: menu.Notice);
 
-        controller.NoticeGO = new GameObject("notice");
-        controller.NoticeGO.transform.SetParent(controller.transform);
+        controller.NoticeGO = AddChild(controller.transform, "notice");
         controller.NoticeGO.SetActive(false);
         controller.NoticeText = AddText(controller.NoticeGO.transform, "notice");
         menu.Notice.onClick.AddPersistentListener(controller.NoticeGO, "SetActive", true);
@@ -291,7 +282,7 @@ public sealed class MainMenuAndSettingsTests : IDisposable
         toggles.harmonious = Add<Toggle>(toggles.transform, "harmonious");
         toggles.mobile_ui = Add<Toggle>(toggles.transform, "mobile ui");
 
-        Toggle category = AddToggle(root, "Key bindings");
+        Toggle category = AddControl<Toggle>(root, "Key bindings");
         var keyMap = Add<KeyMapController>(root, "key map");
         var scroll = Add<ScrollRect>(keyMap.transform, "scroll");
         AddKeyRow(scroll.transform, "Move up", "W");
@@ -324,38 +315,4 @@ public sealed class MainMenuAndSettingsTests : IDisposable
 
     private static void Select(Selectable? selectable) =>
         EventSystem.current.SetSelectedGameObject(selectable?.gameObject);
-
-    /// <summary>An arrow key on the focused control, as the input module sends it.</summary>
-    private static void Move(MoveDirection direction) =>
-        EventSystem.current.currentSelectedGameObject.GetComponent<Selectable>()
-            .OnMove(new AxisEventData(EventSystem.current) { moveDir = direction });
-
-    private static T Add<T>(Transform parent, string name) where T : Component, new()
-    {
-        var component = new GameObject(name).AddComponent<T>();
-        component.transform.SetParent(parent);
-        return component;
-    }
-
-    private static Button AddButton(Transform parent, string? label)
-    {
-        var button = Add<Button>(parent, label ?? "button");
-        if (label != null)
-            AddText(button.transform, label);
-        return button;
-    }
-
-    private static Toggle AddToggle(Transform parent, string label)
-    {
-        var toggle = Add<Toggle>(parent, label);
-        AddText(toggle.transform, label);
-        return toggle;
-    }
-
-    private static TMP_Text AddText(Transform parent, string value)
-    {
-        var text = Add<TextMeshProUGUI>(parent, value);
-        text.text = value;
-        return text;
-    }
 }

@@ -7,6 +7,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
+using static SultansGameAccessibility.Tests.Ui;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -22,12 +23,9 @@ public sealed class ModPanelAndGalleryTests : KeyboardTest
         // Only this screen's module takes part in the selection fan-out (modPanel is the 18th).
         SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, null!, null!, null!, null!, null!,
             null!, null!, null!, null!, null!, null!, null!, module, null!, null!, null!);
-        InputManagerNew previousInput = GameApplication.input;
-        DataPool previousData = GameApplication.datapool;
-        EventSystem previousEvents = EventSystem.current;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
             GameApplication.datapool = new DataPool();
             GameApplication.datapool.translations["MOD_TITLE"] = "Mod manager";
@@ -87,9 +85,6 @@ public sealed class ModPanelAndGalleryTests : KeyboardTest
         {
             ModPanelAccessibilityPatch.Reset();
             SelectableSelectionPatch.Reset();
-            GameApplication.input = previousInput;
-            GameApplication.datapool = previousData;
-            EventSystem.current = previousEvents;
         }
     }
 
@@ -103,12 +98,9 @@ public sealed class ModPanelAndGalleryTests : KeyboardTest
         // Only this screen's module takes part in the selection fan-out (gallery is the 19th).
         SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, null!, null!, null!, null!, null!,
             null!, null!, null!, null!, null!, null!, null!, null!, module, null!, null!);
-        InputManagerNew previousInput = GameApplication.input;
-        DataPool previousData = GameApplication.datapool;
-        EventSystem previousEvents = EventSystem.current;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
             GameApplication.datapool = new DataPool();
             GameApplication.datapool.translations["GALLERY_TITLE"] = "Hall of Memories";
@@ -128,12 +120,10 @@ public sealed class ModPanelAndGalleryTests : KeyboardTest
             var records = AddPage<OverRecordController>(gallery, active: true);
             records.OverToggle = history.gameObject;
             var picturePage = AddPage<GalleryCGPanelController>(gallery, active: false);
-            picturePage.CGIconContainer = new GameObject("icons").AddComponent<RectTransform>();
-            picturePage.CGIconContainer.SetParent(picturePage.transform);
+            picturePage.CGIconContainer = Add<RectTransform>(picturePage.transform, "icons");
             GalleryCGIconController locked = AddPicture(picturePage, "Coronation", locked: true, fresh: false);
             GalleryCGIconController sunset = AddPicture(picturePage, "Sunset", locked: false, fresh: true);
-            picturePage.BigCGContainer = new GameObject("big").AddComponent<RectTransform>();
-            picturePage.BigCGContainer.SetParent(picturePage.transform);
+            picturePage.BigCGContainer = Add<RectTransform>(picturePage.transform, "big");
             picturePage.BigCGContainer.gameObject.SetActive(false);
             picturePage.CGTitle = AddText(picturePage.BigCGContainer, string.Empty);
 
@@ -150,13 +140,13 @@ public sealed class ModPanelAndGalleryTests : KeyboardTest
             picturePage.gameObject.SetActive(true);
             picturePage.OnEnable();
             Move(pictures, MoveDirection.Right);
-            Move(locked, MoveDirection.Down);
+            Move(locked.GetComponent<Selectable>(), MoveDirection.Down);
             picturePage.ShowBigCG();
             Assert.Equal(new[] { "Pictures", parts.Text("gallery.cg.locked"), Join("Sunset", parts.Text("gallery.cg.new")),
                 Join(parts.Text("gallery.big_cg"), "Sunset") }, parts.Spoken.Skip(2));
 
             picturePage.BigCGContainer.gameObject.SetActive(false);
-            Move(sunset, MoveDirection.Left);
+            Move(sunset.GetComponent<Selectable>(), MoveDirection.Left);
             Move(pictures, MoveDirection.Down);
             Move(achievements, MoveDirection.Down);
             Move(cards, MoveDirection.Up);
@@ -177,8 +167,7 @@ public sealed class ModPanelAndGalleryTests : KeyboardTest
             Assert.Equal(11, parts.Spoken.Count);
 
             // A game later, the gallery opens again on a history that holds its first record.
-            var ending = new GameObject("ending").AddComponent<OverNodeController>();
-            ending.transform.SetParent(records.transform);
+            var ending = Add<OverNodeController>(records.transform, "ending");
             ending.gameObject.AddComponent<Button>();
             ending.SuccessTitle = AddText(ending.transform, "Victory");
             ending.Time = AddText(ending.transform, "Year 3");
@@ -197,9 +186,6 @@ public sealed class ModPanelAndGalleryTests : KeyboardTest
         {
             GalleryAccessibilityPatch.Reset();
             SelectableSelectionPatch.Reset();
-            GameApplication.input = previousInput;
-            GameApplication.datapool = previousData;
-            EventSystem.current = previousEvents;
         }
     }
 
@@ -212,11 +198,9 @@ public sealed class ModPanelAndGalleryTests : KeyboardTest
         GalleryAccessibilityPatch.Configure(module);
         SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, null!, null!, null!, null!, null!,
             null!, null!, null!, null!, null!, null!, null!, null!, module, null!, null!);
-        InputManagerNew previousInput = GameApplication.input;
-        EventSystem previousEvents = EventSystem.current;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
             input.actions = ScriptableObject.CreateInstance<InputActionAsset>();
             input.actions.AddActionMap("UI").AddAction("Cancel", InputActionType.Button, "<Keyboard>/escape").Enable();
@@ -225,24 +209,20 @@ public sealed class ModPanelAndGalleryTests : KeyboardTest
             gallery.toggles = new[] { cards };
             gallery.FirstSelect = cards.gameObject;
             var page = AddPage<GalleryCardPanel>(gallery, active: true);
-            page.TypeGroup = new GameObject("types").AddComponent<RectTransform>();
-            page.TypeGroup.SetParent(page.transform);
+            page.TypeGroup = Add<RectTransform>(page.transform, "types");
             var vizierCard = new Card { data = new CardData { name = "Vizier" } };
             GalleryCardItemController vizier = AddCard(page, vizierCard, discovered: true);
             GalleryCardItemController unknown = AddCard(page, new Card { data = new CardData { name = "Assassin" } }, discovered: false);
-            var search = new GameObject("search").AddComponent<TMP_InputField>();
-            search.transform.SetParent(page.transform);
+            var search = Add<TMP_InputField>(page.transform, "search");
             var detail = AddPage<GalleryCardInfo>(gallery, active: false);
             detail.GalleryCardPanel = page;
             detail.Name = AddText(detail.transform, "Vizier");
             detail.Content = AddText(detail.transform, "Keeper of the royal seal.");
             PlotItemController oath = AddPlot(detail, "The Oath");
             PlotItemController feast = AddPlot(detail, "The Feast");
-            detail.PlotMask = new GameObject("spoiler");
-            detail.PlotMask.transform.SetParent(detail.transform);
+            detail.PlotMask = AddChild(detail.transform, "spoiler");
             detail.PlotMask.SetActive(false);
-            detail.PlotContentContainer = new GameObject("story").AddComponent<RectTransform>();
-            detail.PlotContentContainer.SetParent(detail.transform);
+            detail.PlotContentContainer = Add<RectTransform>(detail.transform, "story");
             detail.PlotContentContainer.gameObject.SetActive(false);
             TMP_Text story = AddText(detail.PlotContentContainer, "The vizier swore loyalty.");
 
@@ -281,51 +261,26 @@ public sealed class ModPanelAndGalleryTests : KeyboardTest
         {
             GalleryAccessibilityPatch.Reset();
             SelectableSelectionPatch.Reset();
-            GameApplication.input = previousInput;
-            EventSystem.current = previousEvents;
         }
     }
 
     private static string Join(params string[] sections) => NativeButtonTextReader.JoinSections(sections);
 
-    private static TMP_Text AddText(Transform parent, string value)
-    {
-        var text = new GameObject(value).AddComponent<TextMeshProUGUI>();
-        text.transform.SetParent(parent);
-        text.text = value;
-        return text;
-    }
-
-    private static Button AddButton(Transform parent, string? label)
-    {
-        var button = new GameObject(label ?? "icon").AddComponent<Button>();
-        button.transform.SetParent(parent);
-        if (label != null)
-            AddText(button.transform, label);
-        return button;
-    }
-
     private static ModItemController AddMod(ModPanelController panel, string title, string description, bool activated)
     {
-        var item = new GameObject(title).AddComponent<ModItemController>();
-        item.transform.SetParent(panel.transform);
+        var item = Add<ModItemController>(panel.transform, title);
         item.gameObject.AddComponent<Button>();
         item.Parent = panel;
         item.ModNode = new ModNode { Id = title.Length };
         item.Title = AddText(item.transform, title);
         item.Description = AddText(item.transform, description);
-        item.ActivedBackground = new GameObject("on");
-        item.ActivedBackground.transform.SetParent(item.transform);
+        item.ActivedBackground = AddChild(item.transform, "on");
         item.ActivedBackground.SetActive(activated);
-        item.ProcessMask = new GameObject("mask");
-        item.ProcessMask.transform.SetParent(item.transform);
+        item.ProcessMask = AddChild(item.transform, "mask");
         item.ProcessMask.SetActive(false);
         item.ProcessContent = AddText(item.ProcessMask.transform, string.Empty);
         return item;
     }
-
-    private static void Move(Component from, MoveDirection direction) =>
-        from.GetComponent<Selectable>().OnMove(new AxisEventData(EventSystem.current) { moveDir = direction });
 
     private static void Link(Selectable control, Selectable? down, Selectable? up = null)
     {
@@ -338,9 +293,7 @@ public sealed class ModPanelAndGalleryTests : KeyboardTest
 
     private static Toggle AddTab(GalleryPanelController gallery, string label, bool on = false)
     {
-        var tab = new GameObject(label).AddComponent<Toggle>();
-        tab.transform.SetParent(gallery.transform);
-        AddText(tab.transform, label);
+        var tab = AddControl<Toggle>(gallery.transform, label);
         tab.group = gallery.GetComponent<ToggleGroup>() ?? gallery.gameObject.AddComponent<ToggleGroup>();
         tab.isOn = on;
         return tab;
@@ -356,15 +309,12 @@ public sealed class ModPanelAndGalleryTests : KeyboardTest
 
     private static GalleryCGIconController AddPicture(GalleryCGPanelController page, string title, bool locked, bool fresh)
     {
-        var icon = new GameObject(title).AddComponent<GalleryCGIconController>();
-        icon.transform.SetParent(page.CGIconContainer);
+        var icon = Add<GalleryCGIconController>(page.CGIconContainer, title);
         icon.gameObject.AddComponent<Button>();
         icon.node = new GalleryCGNode { title = title };
-        icon.cgLock = new GameObject("lock").AddComponent<Image>();
-        icon.cgLock.transform.SetParent(icon.transform);
+        icon.cgLock = Add<Image>(icon.transform, "lock");
         icon.cgLock.gameObject.SetActive(locked);
-        icon.cgNewView = new GameObject("new");
-        icon.cgNewView.transform.SetParent(icon.transform);
+        icon.cgNewView = AddChild(icon.transform, "new");
         icon.cgNewView.SetActive(fresh);
         return icon;
     }
@@ -375,16 +325,14 @@ public sealed class ModPanelAndGalleryTests : KeyboardTest
         item.transform.SetParent(page.transform);
         item.gameObject.AddComponent<Button>();
         item.Card = card;
-        item.render = new GameObject("render").AddComponent<RectTransform>();
-        item.render.SetParent(item.transform);
+        item.render = Add<RectTransform>(item.transform, "render");
         item.render.gameObject.SetActive(discovered);
         return item;
     }
 
     private static PlotItemController AddPlot(GalleryCardInfo detail, string title)
     {
-        var plot = new GameObject(title).AddComponent<PlotItemController>();
-        plot.transform.SetParent(detail.transform);
+        var plot = Add<PlotItemController>(detail.transform, title);
         plot.gameObject.AddComponent<Button>();
         plot.Title = AddText(plot.transform, title);
         return plot;

@@ -1,12 +1,12 @@
 using SultansGameAccessibility.Modules;
 using SultansGameAccessibility.Patches;
 using SultansGameAccessibility.Unity;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
+using static SultansGameAccessibility.Tests.Ui;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -19,7 +19,7 @@ public sealed class NarrationTests : KeyboardTest
         var parts = new PluginParts();
         var module = new PromptNarrationModule(parts.Speech, parts.Diagnostic);
         PromptNarrationPatch.Configure(module);
-        InputManagerNew previousInput = GameApplication.input;
+        using var host = new HostStatics();
         try
         {
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
@@ -39,7 +39,6 @@ public sealed class NarrationTests : KeyboardTest
         finally
         {
             PromptNarrationPatch.Reset();
-            GameApplication.input = previousInput;
         }
     }
 
@@ -84,23 +83,19 @@ public sealed class NarrationTests : KeyboardTest
         // Only this screen's module takes part in the selection fan-out (option is the 5th).
         SelectableSelectionPatch.Configure(null!, null!, null!, null!, module, null!, null!, null!, null!, null!,
             null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
-        InputManagerNew previousInput = GameApplication.input;
-        EventSystem previousEvents = EventSystem.current;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
             var panel = new GameObject("option").AddComponent<OptionController>();
             panel.gameObject.SetActive(false);
             panel.Content = AddText(panel.transform, string.Empty);
-            panel.Options = new GameObject("options").AddComponent<RectTransform>();
-            panel.Options.SetParent(panel.transform);
+            panel.Options = Add<RectTransform>(panel.transform, "options");
             OptionItemController accept = AddOption(panel.Options, "Accept the gift");
             OptionItemController refuse = AddOption(panel.Options, "Refuse");
             refuse.interactable = false;
             OptionItemController blank = AddOption(panel.Options, string.Empty);
-            panel.Confirm = new GameObject("confirm").AddComponent<Button>();
-            panel.Confirm.transform.SetParent(panel.transform);
+            panel.Confirm = Add<Button>(panel.transform, "confirm");
             panel.CurrentToggle = accept;
 
             // The one usable labelled choice takes focus; the overview alone is spoken.
@@ -139,8 +134,6 @@ public sealed class NarrationTests : KeyboardTest
         {
             OptionNarrationPatch.Reset();
             SelectableSelectionPatch.Reset();
-            GameApplication.input = previousInput;
-            EventSystem.current = previousEvents;
         }
     }
 
@@ -154,14 +147,12 @@ public sealed class NarrationTests : KeyboardTest
         // Only this screen's module takes part in the selection fan-out (wizard is the 3rd).
         SelectableSelectionPatch.Configure(null!, null!, module, null!, null!, null!, null!, null!, null!, null!,
             null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
-        EventSystem previousEvents = EventSystem.current;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             var wizard = new GameObject("wizard").AddComponent<WizardController>();
             wizard.Prompt = AddText(wizard.transform, "Welcome to the court.");
-            wizard.OptionsContainer = new GameObject("options").AddComponent<RectTransform>();
-            wizard.OptionsContainer.SetParent(wizard.transform);
+            wizard.OptionsContainer = Add<RectTransform>(wizard.transform, "options");
             Button yes = AddWizardOption(wizard.OptionsContainer);
             Button no = AddWizardOption(wizard.OptionsContainer);
 
@@ -184,7 +175,6 @@ public sealed class NarrationTests : KeyboardTest
         {
             WizardNarrationLifecyclePatch.Reset();
             SelectableSelectionPatch.Reset();
-            EventSystem.current = previousEvents;
         }
     }
 
@@ -210,26 +200,16 @@ public sealed class NarrationTests : KeyboardTest
         }
     }
 
-    private static TMP_Text AddText(Transform parent, string value)
-    {
-        var text = new GameObject("text").AddComponent<TextMeshProUGUI>();
-        text.transform.SetParent(parent);
-        text.text = value;
-        return text;
-    }
-
     private static OptionItemController AddOption(Transform parent, string label)
     {
-        var item = new GameObject(label).AddComponent<OptionItemController>();
-        item.transform.SetParent(parent);
+        var item = Add<OptionItemController>(parent, label);
         item.Text = AddText(item.transform, label);
         return item;
     }
 
     private static Button AddWizardOption(Transform parent)
     {
-        var option = new GameObject("wizard option").AddComponent<WizardOptionController>();
-        option.transform.SetParent(parent);
+        var option = Add<WizardOptionController>(parent, "wizard option");
         option.Text = AddText(option.transform, string.Empty);
         return option.gameObject.AddComponent<Button>();
     }

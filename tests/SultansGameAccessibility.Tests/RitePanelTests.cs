@@ -2,11 +2,11 @@ using System.Collections.Generic;
 using SultansGameAccessibility.Modules;
 using SultansGameAccessibility.Patches;
 using SultansGameAccessibility.Unity;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static SultansGameAccessibility.Tests.Ui;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -91,7 +91,7 @@ public sealed class RitePanelTests : KeyboardTest
             GameApplication.datapool.translations["RITE_HELP_MAIN_PROMPT"] = "Put cards in the slots.";
             GameApplication.datapool.translations["RITE_HELP_TIME_PROMPT"] = "A rite takes days.";
             // An untranslated key is read from the visible label that carries it.
-            Label(rite.Panel.transform.root, "Tags add up.").gameObject.AddComponent<TextTranslate>().key =
+            AddText(rite.Panel.transform.root, "Tags add up.").gameObject.AddComponent<TextTranslate>().key =
                 "RITE_HELP_TAG_PROMPT";
             string help = NativeButtonTextReader.JoinSections(parts.Text("rite_panel.help.overview"),
                 "Put cards in the slots.", "A rite takes days.", "Tags add up.");
@@ -153,55 +153,16 @@ public sealed class RitePanelTests : KeyboardTest
         // Only this screen's module takes part in the selection fan-out (ritePanel is the 10th).
         SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, null!, null!, null!, null!, module,
             null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
-        EventSystem previousEvents = EventSystem.current;
-        InputManagerNew previousInput = GameApplication.input;
-        DataPool previousData = GameApplication.datapool;
-        GameController previousDesk = GameController.Inst;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = Add<EventSystem>(null, "events");
             test(parts, new RiteScene());
         }
         finally
         {
             RitePanelLifecyclePatch.Reset();
             SelectableSelectionPatch.Reset();
-            EventSystem.current = previousEvents;
-            GameApplication.input = previousInput;
-            GameApplication.datapool = previousData;
-            GameController.Inst = previousDesk;
         }
-    }
-
-    /// <summary>Selects the control as the game does and returns what was spoken, or null.</summary>
-    private static string? Said(PluginParts parts, Selectable control)
-    {
-        int before = parts.Spoken.Count;
-        control.Select();
-        return parts.Spoken.Count > before ? parts.Spoken[^1] : null;
-    }
-
-    /// <summary>Sends an arrow move to the focused control, as the event system does, and returns what was spoken.</summary>
-    private static string? Moved(PluginParts parts, MoveDirection direction)
-    {
-        int before = parts.Spoken.Count;
-        EventSystem.current.currentSelectedGameObject.GetComponent<Selectable>()
-            .OnMove(new AxisEventData(EventSystem.current) { moveDir = direction });
-        return parts.Spoken.Count > before ? parts.Spoken[^1] : null;
-    }
-
-    private static T Add<T>(Transform? parent, string name) where T : Component, new()
-    {
-        var component = new GameObject(name).AddComponent<T>();
-        if (parent != null) component.transform.SetParent(parent);
-        return component;
-    }
-
-    private static TMP_Text Label(Transform parent, string text)
-    {
-        var label = Add<TextMeshProUGUI>(parent, text);
-        label.text = text;
-        return label;
     }
 
     /// <summary>
@@ -232,15 +193,15 @@ public sealed class RitePanelTests : KeyboardTest
             HandCard.controller = Desk;
             HandCard.card = new Card { uid = 2, data = new CardData { name = "Sword" } };
             HandCard.cardRender = Add<CardRender>(HandCard.transform, "render");
-            HandCard.cardRender.text = Label(HandCard.cardRender.transform, "Sword");
+            HandCard.cardRender.text = AddText(HandCard.cardRender.transform, "Sword");
 
             Panel = Desk.ritePanel = Add<RitePanelShowController>(canvas, "rite panel");
             Panel.gameObject.SetActive(false);
             Panel.Current = new Rite { life = 2, data = new RiteData { round_number = 3, waiting_round = 6 } };
             var title = Panel.RiteTitle = Add<RitePanelTitleController>(Panel.transform, "title");
-            title.title = Label(title.transform, "Wedding");
+            title.title = AddText(title.transform, "Wedding");
             title.text = Add<ContentTextController>(title.transform, "prompt");
-            title.text.content = Label(title.text.transform, "Bring a lover");
+            title.text.content = AddText(title.text.transform, "Bring a lover");
             Transform tags = Add<RectTransform>(title.transform, "tags");
             title.tagTipList = Add<RectTransform>(tags, "tag tips");
             var charm = Add<CardTagController>(tags, "charm");

@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static SultansGameAccessibility.Tests.Ui;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -54,34 +55,25 @@ public sealed class RiteResultTests
     {
         WithResultPanel((parts, panel) =>
         {
-            var previousPlayer = GameApplication.player;
-            try
-            {
-                panel.Settlement();
-                var card = new GameObject("op card").AddComponent<OpCardNewController>();
-                card.transform.SetParent(panel.opCards);
-                card.CardData = new Card { id = 7, uid = 70, data = new CardData { name = "Sword" } };
-                card.PopText = Label(card.transform, "Sharpness +1");
-                card.PopText.gameObject.SetActive(false);
+            panel.Settlement();
+            var card = Add<OpCardNewController>(panel.opCards, "op card");
+            card.CardData = new Card { id = 7, uid = 70, data = new CardData { name = "Sword" } };
+            card.PopText = AddText(card.transform, "Sharpness +1");
+            card.PopText.gameObject.SetActive(false);
 
-                card.ShowPop();
-                Assert.Equal((NativeButtonTextReader.JoinSections("Sword", "Sharpness +1"), false), parts.Tolk.Outputs[^1]);
+            card.ShowPop();
+            Assert.Equal((NativeButtonTextReader.JoinSections("Sword", "Sharpness +1"), false), parts.Tolk.Outputs[^1]);
 
-                var player = GameApplication.player = new Player();
-                player.cards.Add(new Card { id = 9, uid = 90, data = new CardData { name = "Ring" } });
-                player.AddNote(NoteType.GetCard, 9, 90, 1);
-                Assert.Equal((parts.Text("rite_result.card_reward", "Ring"), false), parts.Tolk.Outputs[^1]);
+            var player = GameApplication.player = new Player();
+            player.cards.Add(new Card { id = 9, uid = 90, data = new CardData { name = "Ring" } });
+            player.AddNote(NoteType.GetCard, 9, 90, 1);
+            Assert.Equal((parts.Text("rite_result.card_reward", "Ring"), false), parts.Tolk.Outputs[^1]);
 
-                panel.Settlement();
-                Assert.False(parts.Tolk.Outputs[^1].Interrupt);
-                // The reward's protection is used up by that overview.
-                Assert.Equal("Next", Said(parts, panel.btnNext));
-                Assert.True(parts.Tolk.Outputs[^1].Interrupt);
-            }
-            finally
-            {
-                GameApplication.player = previousPlayer;
-            }
+            panel.Settlement();
+            Assert.False(parts.Tolk.Outputs[^1].Interrupt);
+            // The reward's protection is used up by that overview.
+            Assert.Equal("Next", Said(parts, panel.btnNext));
+            Assert.True(parts.Tolk.Outputs[^1].Interrupt);
         });
     }
 
@@ -94,7 +86,7 @@ public sealed class RiteResultTests
             RiteResultDiceAccessibilityPatch.Configure(module);
             var prompt = new GameObject("dice preparation").AddComponent<RiteResultDicePromptController>();
             prompt.gameObject.SetActive(false);
-            prompt.DempDiceTips = Label(prompt.transform, "Prepare your dice.");
+            prompt.DempDiceTips = AddText(prompt.transform, "Prepare your dice.");
 
             prompt.Show();
             prompt.OnAnimationDone();
@@ -118,68 +110,60 @@ public sealed class RiteResultTests
             SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, null!, null!, null!, null!, null!,
                 null!, module, null!, null!, null!, null!, null!, null!, null!, null!, null!);
             var desk = new GameObject("desk").AddComponent<GameController>();
-            GameController previousDesk = GameController.Inst;
             GameController.Inst = desk;
-            try
-            {
-                panel.gameObject.SetActive(true);
-                desk.riteResultPanel = panel;
-                // While the prompt is up, the result's own next button takes no submit.
-                panel.btnNext.interactable = false;
-                panel.pendingResults.Add("The bride smiles.");
-                RiteResultDiceCountPromptController prompt = AddDicePrompt(panel.transform);
-                string gold = NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.control.gold"),
-                    parts.Text("rite_result_dice.gold_remaining", 2));
-                string redraw = NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.control.redraw"),
-                    parts.Text("rite_result_dice.redraw_remaining", 1));
+            panel.gameObject.SetActive(true);
+            desk.riteResultPanel = panel;
+            // While the prompt is up, the result's own next button takes no submit.
+            panel.btnNext.interactable = false;
+            panel.pendingResults.Add("The bride smiles.");
+            RiteResultDiceCountPromptController prompt = AddDicePrompt(panel.transform);
+            string gold = NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.control.gold"),
+                parts.Text("rite_result_dice.gold_remaining", 2));
+            string redraw = NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.control.redraw"),
+                parts.Text("rite_result_dice.redraw_remaining", 1));
 
-                prompt.Show();
-                prompt.OnAnimationDone();
-                Assert.Equal(new[] { NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.overview"),
-                    "Roll three dice.", parts.Text("rite_result_dice.current", 3),
-                    parts.Text("rite_result_dice.target_missing", 5, 2), parts.Text("rite_result_dice.gold_remaining", 2),
-                    parts.Text("rite_result_dice.redraw_remaining", 1), "Next") }, parts.Spoken);
+            prompt.Show();
+            prompt.OnAnimationDone();
+            Assert.Equal(new[] { NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.overview"),
+                "Roll three dice.", parts.Text("rite_result_dice.current", 3),
+                parts.Text("rite_result_dice.target_missing", 5, 2), parts.Text("rite_result_dice.gold_remaining", 2),
+                parts.Text("rite_result_dice.redraw_remaining", 1), "Next") }, parts.Spoken);
 
-                Assert.Equal(gold, Moved(parts, MoveDirection.Down));
-                Assert.Equal("Next", Moved(parts, MoveDirection.Up));
-                Assert.Equal(redraw, Moved(parts, MoveDirection.Up));
+            Assert.Equal(gold, Moved(parts, MoveDirection.Down));
+            Assert.Equal("Next", Moved(parts, MoveDirection.Up));
+            Assert.Equal(redraw, Moved(parts, MoveDirection.Up));
 
-                Call(prompt, "OnGoldAdd");
-                Assert.Equal(NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.gold_pending", 1, 4, 1),
-                    parts.Text("rite_result_dice.target_missing", 5, 1),
-                    parts.Text("rite_result_dice.control.gold_confirm", 1)), parts.Spoken[^1]);
-                Call(prompt, "OnGoldCancel");
-                Assert.Equal(NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.gold_canceled", 3, 2), gold),
-                    parts.Spoken[^1]);
-                Call(prompt, "OnRedraw");
-                Assert.Equal(NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.redraw_pending", 1),
-                    parts.Text("rite_result_dice.control.redraw_confirm")), parts.Spoken[^1]);
-                Call(prompt, "OnRedrawCancel");
-                Assert.Equal(NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.redraw_canceled", 1), redraw),
-                    parts.Spoken[^1]);
+            Call(prompt, "OnGoldAdd");
+            Assert.Equal(NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.gold_pending", 1, 4, 1),
+                parts.Text("rite_result_dice.target_missing", 5, 1),
+                parts.Text("rite_result_dice.control.gold_confirm", 1)), parts.Spoken[^1]);
+            Call(prompt, "OnGoldCancel");
+            Assert.Equal(NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.gold_canceled", 3, 2), gold),
+                parts.Spoken[^1]);
+            Call(prompt, "OnRedraw");
+            Assert.Equal(NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.redraw_pending", 1),
+                parts.Text("rite_result_dice.control.redraw_confirm")), parts.Spoken[^1]);
+            Call(prompt, "OnRedrawCancel");
+            Assert.Equal(NativeButtonTextReader.JoinSections(parts.Text("rite_result_dice.redraw_canceled", 1), redraw),
+                parts.Spoken[^1]);
 
-                // Confirm on another control of the list does neither: the prompt stays and the result waits.
-                Call(prompt, "OnConfirm");
-                Assert.True(prompt.gameObject.activeSelf);
-                Assert.Equal("The feast begins.", panel.textResult.content.text);
-                // Confirm on the unsubmittable next button goes to the result panel; the prompt stays.
-                GameApplication.input.SetSelectionGameObject(panel.btnNext.gameObject);
-                Call(prompt, "OnConfirm");
-                Assert.Equal("The feast begins. The bride smiles.", panel.textResult.content.text);
-                Assert.True(prompt.gameObject.activeSelf);
+            // Confirm on another control of the list does neither: the prompt stays and the result waits.
+            Call(prompt, "OnConfirm");
+            Assert.True(prompt.gameObject.activeSelf);
+            Assert.Equal("The feast begins.", panel.textResult.content.text);
+            // Confirm on the unsubmittable next button goes to the result panel; the prompt stays.
+            GameApplication.input.SetSelectionGameObject(panel.btnNext.gameObject);
+            Call(prompt, "OnConfirm");
+            Assert.Equal("The feast begins. The bride smiles.", panel.textResult.content.text);
+            Assert.True(prompt.gameObject.activeSelf);
 
-                Call(prompt, "OnGoldAdd");
-                int spoken = parts.Spoken.Count;
-                Call(prompt, "OnGoldConfirm");
-                prompt.gameObject.SetActive(true);
-                GameApplication.input.SetSelectionGameObject(prompt.GoldButton.gameObject);
-                GameApplication.input.SetSelectionGameObject(prompt.RedrawButton.gameObject);
-                Assert.Equal(spoken, parts.Spoken.Count);
-            }
-            finally
-            {
-                GameController.Inst = previousDesk;
-            }
+            Call(prompt, "OnGoldAdd");
+            int spoken = parts.Spoken.Count;
+            Call(prompt, "OnGoldConfirm");
+            prompt.gameObject.SetActive(true);
+            GameApplication.input.SetSelectionGameObject(prompt.GoldButton.gameObject);
+            GameApplication.input.SetSelectionGameObject(prompt.RedrawButton.gameObject);
+            Assert.Equal(spoken, parts.Spoken.Count);
         });
     }
 
@@ -197,30 +181,27 @@ public sealed class RiteResultTests
                 module, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
             var panel = new GameObject("rite result").AddComponent<RiteResultPanelController>();
             panel.gameObject.SetActive(false);
-            panel.title = Label(panel.transform, "Wedding");
-            panel.textResult = Label(panel.transform, "The feast begins.").gameObject.AddComponent<ContentTextController>();
+            panel.title = AddText(panel.transform, "Wedding");
+            panel.textResult = AddText(panel.transform, "The feast begins.").gameObject.AddComponent<ContentTextController>();
             panel.textResult.content = panel.textResult.GetComponent<TMP_Text>();
-            panel.textDicePrompt = Label(panel.transform, "Roll for charm").gameObject.AddComponent<ContentTextController>();
+            panel.textDicePrompt = AddText(panel.transform, "Roll for charm").gameObject.AddComponent<ContentTextController>();
             panel.textDicePrompt.content = panel.textDicePrompt.GetComponent<TMP_Text>();
             panel.btnNext = AddButton(panel.transform, "Next");
-            panel.autoPlayButton = new GameObject("auto").AddComponent<SpriteStateButton>();
-            panel.autoPlayButton.transform.SetParent(panel.transform);
+            panel.autoPlayButton = Add<SpriteStateButton>(panel.transform, "auto");
             panel.autoPlayButton.button = AddButton(panel.autoPlayButton.transform, null);
-            panel.opCards = new GameObject("op cards").transform;
-            panel.opCards.SetParent(panel.transform);
+            panel.opCards = AddChild(panel.transform, "op cards").transform;
             body(parts, panel);
         });
     }
 
+    /// <summary>Runs the body over a fresh event system and input manager; the host's statics are put back after.</summary>
     private static void WithScreen(Action<PluginParts> body)
     {
         PluginPatches.EnsureInstalled();
         var parts = new PluginParts();
-        InputManagerNew previousInput = GameApplication.input;
-        EventSystem previousEvents = EventSystem.current;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
             body(parts);
         }
@@ -229,21 +210,18 @@ public sealed class RiteResultTests
             RiteResultLifecyclePatch.Reset();
             RiteResultDiceAccessibilityPatch.Reset();
             SelectableSelectionPatch.Reset();
-            GameApplication.input = previousInput;
-            EventSystem.current = previousEvents;
         }
     }
 
     private static RiteResultDiceCountPromptController AddDicePrompt(Transform parent)
     {
-        var prompt = new GameObject("dice count").AddComponent<RiteResultDiceCountPromptController>();
-        prompt.transform.SetParent(parent);
+        var prompt = Add<RiteResultDiceCountPromptController>(parent, "dice count");
         prompt.gameObject.SetActive(false);
         prompt.CurrentCount = 3;
         prompt.LowTargetCount = 5;
         prompt.GoldTotalCount = 2;
         prompt.RedrawTotalCount = 1;
-        prompt.Tips = Label(prompt.transform, "Roll three dice.");
+        prompt.Tips = AddText(prompt.transform, "Roll three dice.");
         prompt.GoldButton = AddButton(prompt.transform, null);
         prompt.RedrawButton = AddButton(prompt.transform, null);
         prompt.GoldConfirmButton = AddButton(prompt.transform, null);
@@ -264,39 +242,13 @@ public sealed class RiteResultTests
             .GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!
             .Invoke(prompt, null);
 
-    /// <summary>What focusing the control says; null when it says nothing.</summary>
-    private static string? Said(PluginParts parts, Selectable control)
+    /// <summary>
+    /// What focusing the control through the game's input manager says (focus cleared first, so a control that
+    /// already has the focus is focused again); null when it says nothing.
+    /// </summary>
+    private static string? Said(PluginParts parts, Selectable control) => parts.SpokenBy(() =>
     {
-        int before = parts.Spoken.Count;
         GameApplication.input.SetSelectionGameObject(null);
         GameApplication.input.SetSelectionGameObject(control.gameObject);
-        return parts.Spoken.Count > before ? parts.Spoken[^1] : null;
-    }
-
-    private static string? Moved(PluginParts parts, MoveDirection direction)
-    {
-        int before = parts.Spoken.Count;
-        EventSystem.current.currentSelectedGameObject.GetComponent<Selectable>()
-            .OnMove(new AxisEventData(EventSystem.current) { moveDir = direction });
-        return parts.Spoken.Count > before ? parts.Spoken[^1] : null;
-    }
-
-    private static TMP_Text Label(Transform parent, string text)
-    {
-        var label = new GameObject(text).AddComponent<TextMeshProUGUI>();
-        label.transform.SetParent(parent);
-        label.text = text;
-        return label;
-    }
-
-    private static Button AddButton(Transform parent, string? label)
-    {
-        var button = new GameObject(label ?? "button").AddComponent<Button>();
-        button.transform.SetParent(parent);
-        if (label is not null)
-        {
-            Label(button.transform, label);
-        }
-        return button;
-    }
+    });
 }

@@ -1,11 +1,10 @@
 using SultansGameAccessibility.Modules;
 using SultansGameAccessibility.Patches;
 using SultansGameAccessibility.Unity;
-using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static SultansGameAccessibility.Tests.Ui;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -18,7 +17,7 @@ public sealed class StoryAndPointShopTests : KeyboardTest
         var parts = new PluginParts();
         using var module = new StoryAccessibilityModule(parts.Localization, parts.Speech, parts.Diagnostic);
         StoryAccessibilityPatch.Configure(module);
-        DataPool previousData = GameApplication.datapool;
+        using var host = new HostStatics();
         try
         {
             GameApplication.datapool = new DataPool();
@@ -37,8 +36,7 @@ public sealed class StoryAndPointShopTests : KeyboardTest
             page.QuestTitle = AddText(page.transform, "The vizier's plot");
             page.QuestDesc = AddText(page.transform, "Uncover the plot.");
             page.QuestPoint = AddText(page.transform, "10");
-            page.QuestTargetItemContainer = new GameObject("targets").AddComponent<RectTransform>();
-            page.QuestTargetItemContainer.SetParent(page.transform);
+            page.QuestTargetItemContainer = Add<RectTransform>(page.transform, "targets");
             AddTarget(page.QuestTargetItemContainer, "Find the letter");
             AddTarget(page.QuestTargetItemContainer, "Confront the vizier");
 
@@ -85,7 +83,6 @@ public sealed class StoryAndPointShopTests : KeyboardTest
         finally
         {
             StoryAccessibilityPatch.Reset();
-            GameApplication.datapool = previousData;
         }
     }
 
@@ -99,12 +96,9 @@ public sealed class StoryAndPointShopTests : KeyboardTest
         // Only this screen's module takes part in the selection fan-out (pointShop is the 17th).
         SelectableSelectionPatch.Configure(null!, null!, null!, null!, null!, null!, null!, null!, null!, null!,
             null!, null!, null!, null!, null!, null!, module, null!, null!, null!, null!);
-        InputManagerNew previousInput = GameApplication.input;
-        DataPool previousData = GameApplication.datapool;
-        EventSystem previousEvents = EventSystem.current;
+        using var host = new HostStatics();
         try
         {
-            EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
             var input = GameApplication.input = new GameObject("input").AddComponent<InputManagerNew>();
             GameApplication.datapool = new DataPool();
             GameApplication.datapool.translations["POINT_SHOP_TITLE"] = "The sultan's favours";
@@ -175,32 +169,12 @@ public sealed class StoryAndPointShopTests : KeyboardTest
         {
             PointShopAccessibilityPatch.Reset();
             SelectableSelectionPatch.Reset();
-            GameApplication.input = previousInput;
-            GameApplication.datapool = previousData;
-            EventSystem.current = previousEvents;
         }
-    }
-
-    private static TMP_Text AddText(Transform parent, string value)
-    {
-        var text = new GameObject(value).AddComponent<TextMeshProUGUI>();
-        text.transform.SetParent(parent);
-        text.text = value;
-        return text;
-    }
-
-    private static T AddControl<T>(Transform parent, string label) where T : Selectable, new()
-    {
-        var control = new GameObject(label).AddComponent<T>();
-        control.transform.SetParent(parent);
-        AddText(control.transform, label);
-        return control;
     }
 
     private static StoryItemController AddQuest(StoryController page, string title, QuestNode quest)
     {
-        var row = new GameObject(title).AddComponent<StoryItemController>();
-        row.transform.SetParent(page.transform);
+        var row = Add<StoryItemController>(page.transform, title);
         row.Item = quest;
         row.StoryController = page;
         row.Title = AddText(row.transform, title);
@@ -209,8 +183,7 @@ public sealed class StoryAndPointShopTests : KeyboardTest
 
     private static void AddTarget(Transform container, string content)
     {
-        var target = new GameObject(content).AddComponent<StoryTargetItemController>();
-        target.transform.SetParent(container);
+        var target = Add<StoryTargetItemController>(container, content);
         target.Content = AddText(target.transform, content);
     }
 
@@ -226,8 +199,7 @@ public sealed class StoryAndPointShopTests : KeyboardTest
         item.Name = AddText(item.transform, name);
         item.Desc = AddText(item.transform, description);
         item.Cost = AddText(item.transform, cost);
-        item.Activated = new GameObject("activated");
-        item.Activated.transform.SetParent(item.transform);
+        item.Activated = AddChild(item.transform, "activated");
         item.Activated.SetActive(activated);
         item.BtnBuy = AddControl<Button>(item.transform, cost);
         item.BtnBuy.gameObject.SetActive(false);

@@ -2,6 +2,10 @@ using System.Globalization;
 using SultansGameAccessibility.Contracts;
 using SultansGameAccessibility.Localization;
 using SultansGameAccessibility.Speech;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace SultansGameAccessibility.Tests;
 
@@ -53,6 +57,105 @@ internal sealed class PluginParts
 
     public string Text(string key, params object[] args) =>
         string.Format(CultureInfo.CurrentUICulture, Localization.Get(key), args);
+
+    /// <summary>Runs the action and returns the last thing it spoke, or null when it spoke nothing.</summary>
+    public string? SpokenBy(Action action)
+    {
+        int before = Tolk.Outputs.Count;
+        action();
+        return Tolk.Outputs.Count > before ? Tolk.Outputs[^1].Text : null;
+    }
+}
+
+/// <summary>
+/// The host's statics that tests replace: saved on construction, which also sets a fresh EventSystem.current,
+/// and all put back on Dispose.
+/// </summary>
+internal sealed class HostStatics : IDisposable
+{
+    private readonly EventSystem _events = EventSystem.current;
+    private readonly InputManagerNew _input = GameApplication.input;
+    private readonly SelectionManager _selection = GameApplication.selection;
+    private readonly DataPool _datapool = GameApplication.datapool;
+    private readonly Player _player = GameApplication.player;
+    private readonly Global _global = GameApplication.global;
+    private readonly GameController _desk = GameController.Inst;
+    private readonly string _streamingAssetsPath = Application.streamingAssetsPath;
+
+    /// <summary>Saves the statics (the fields above) and sets a fresh EventSystem.current.</summary>
+    public HostStatics() => Events = EventSystem.current = new GameObject("events").AddComponent<EventSystem>();
+
+    /// <summary>The fresh event system, now EventSystem.current.</summary>
+    public EventSystem Events { get; }
+
+    public void Dispose()
+    {
+        EventSystem.current = _events;
+        GameApplication.input = _input;
+        GameApplication.selection = _selection;
+        GameApplication.datapool = _datapool;
+        GameApplication.player = _player;
+        GameApplication.global = _global;
+        GameController.Inst = _desk;
+        Application.streamingAssetsPath = _streamingAssetsPath;
+    }
+}
+
+/// <summary>
+/// Builds stand-in screens as the game lays them out, and plays the player's part on them: focus and arrow keys.
+/// </summary>
+internal static class Ui
+{
+    /// <summary>A new object with a T on it, under the parent when there is one.</summary>
+    public static T Add<T>(Transform? parent, string name) where T : Component, new()
+    {
+        var component = new GameObject(name).AddComponent<T>();
+        if (parent != null) component.transform.SetParent(parent);
+        return component;
+    }
+
+    /// <summary>A new empty object under the parent.</summary>
+    public static GameObject AddChild(Transform parent, string name)
+    {
+        var child = new GameObject(name);
+        child.transform.SetParent(parent);
+        return child;
+    }
+
+    /// <summary>A text child showing the value.</summary>
+    public static TMP_Text AddText(Transform parent, string value)
+    {
+        TMP_Text text = Add<TextMeshProUGUI>(parent, value);
+        text.text = value;
+        return text;
+    }
+
+    /// <summary>A control with its label as a text child, or an icon-only control when the label is null.</summary>
+    public static T AddControl<T>(Transform? parent, string? label) where T : Selectable, new()
+    {
+        var control = Add<T>(parent, label ?? "icon");
+        if (label != null) AddText(control.transform, label);
+        return control;
+    }
+
+    /// <summary>A button with its label as a text child, or an icon-only button when the label is null.</summary>
+    public static Button AddButton(Transform? parent, string? label) => AddControl<Button>(parent, label);
+
+    /// <summary>An arrow key's move event, as the input module sends it.</summary>
+    public static AxisEventData Arrow(MoveDirection direction) => new(EventSystem.current) { moveDir = direction };
+
+    /// <summary>An arrow key on the control.</summary>
+    public static void Move(Selectable control, MoveDirection direction) => control.OnMove(Arrow(direction));
+
+    /// <summary>An arrow key on the focused control.</summary>
+    public static void Move(MoveDirection direction) =>
+        Move(EventSystem.current.currentSelectedGameObject.GetComponent<Selectable>(), direction);
+
+    /// <summary>Focuses the control and returns what that focus spoke, or null when it spoke nothing.</summary>
+    public static string? Said(PluginParts parts, Selectable control) => parts.SpokenBy(control.Select);
+
+    /// <summary>An arrow key on the focused control; returns what it spoke, or null when it spoke nothing.</summary>
+    public static string? Moved(PluginParts parts, MoveDirection direction) => parts.SpokenBy(() => Move(direction));
 }
 
 /// <summary>
