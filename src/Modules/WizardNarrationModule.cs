@@ -59,6 +59,7 @@ public sealed class WizardNarrationModule
             // visible text is identical to the previous prompt.
             _lastFocusedControlId = 0;
             _lastFocusedText = string.Empty;
+            _lastPageText = string.Empty;
             AnnouncePrompt(controller, "prompt");
         }
         catch (Exception exception)

@@ -158,18 +158,20 @@ public sealed class NarrationTests : KeyboardTest
 
             wizard.OnEnable();
             wizard.OnEnable();
+            // A later prompt is read again even when its text is the same.
+            wizard.SetPrompt("Welcome to the court.");
             wizard.SetPrompt("Will you serve the Sultan?");
             wizard.SetOptions(new[] { "Yes", "No" });
             Assert.Same(yes.gameObject, EventSystem.current.currentSelectedGameObject);
             no.Select();
 
             // The option placed after a spoken prompt is queued behind it.
-            Assert.Equal(new[] { ("Welcome to the court.", true), ("Will you serve the Sultan?", true),
-                ("Yes", false), ("No", true) }, parts.Tolk.Outputs);
+            Assert.Equal(new[] { ("Welcome to the court.", true), ("Welcome to the court.", true),
+                ("Will you serve the Sultan?", true), ("Yes", false), ("No", true) }, parts.Tolk.Outputs);
 
             wizard.OnDisable();
             yes.Select();
-            Assert.Equal(4, parts.Spoken.Count);
+            Assert.Equal(5, parts.Spoken.Count);
         }
         finally
         {
