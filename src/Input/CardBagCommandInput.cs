@@ -49,6 +49,8 @@ internal sealed class CardBagCommandInput : IDisposable
         _commandAction.AddBinding("<Keyboard>/3");
         _commandAction.AddBinding("<Keyboard>/4");
         _commandAction.AddBinding("<Keyboard>/f");
+        // A key already down at Enable is reported, so its release clears the latch Enable sets.
+        _commandAction.wantsInitialStateCheck = true;
         _actionReference = InputActionReference.Create(_commandAction)
             ?? throw new InvalidOperationException("Card-bag command action reference creation failed.");
         _bridgeObject = new GameObject("SultansGameAccessibility.CardBagCommandInput");

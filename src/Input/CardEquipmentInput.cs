@@ -41,6 +41,8 @@ internal sealed class CardEquipmentInput : IDisposable
             InputActionType.Button,
             "<Keyboard>/g")
             ?? throw new InvalidOperationException("Card-equipment G action creation failed.");
+        // A key already down at Enable is reported, so its release clears the latch Enable sets.
+        _manageAction.wantsInitialStateCheck = true;
         _actionReference = InputActionReference.Create(_manageAction)
             ?? throw new InvalidOperationException("Card-equipment action reference creation failed.");
         _bridgeObject = new GameObject("SultansGameAccessibility.CardEquipmentInput");

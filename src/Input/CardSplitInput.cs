@@ -41,6 +41,8 @@ internal sealed class CardSplitInput : IDisposable
             InputActionType.Button,
             "<Keyboard>/c")
             ?? throw new InvalidOperationException("Card-split C action creation failed.");
+        // A key already down at Enable is reported, so its release clears the latch Enable sets.
+        _splitAction.wantsInitialStateCheck = true;
         _actionReference = InputActionReference.Create(_splitAction)
             ?? throw new InvalidOperationException("Card-split action reference creation failed.");
         _bridgeObject = new GameObject("SultansGameAccessibility.CardSplitInput");

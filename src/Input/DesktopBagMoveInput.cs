@@ -49,6 +49,8 @@ internal sealed class DesktopBagMoveInput : IDisposable
         _moveAction.AddBinding("<Keyboard>/2");
         _moveAction.AddBinding("<Keyboard>/3");
         _moveAction.AddBinding("<Keyboard>/4");
+        // A key already down at Enable is reported, so its release clears the latch Enable sets.
+        _moveAction.wantsInitialStateCheck = true;
         _actionReference = InputActionReference.Create(_moveAction)
             ?? throw new InvalidOperationException("Desktop card-bag action reference creation failed.");
         _bridgeObject = new GameObject("SultansGameAccessibility.DesktopBagMoveInput");

@@ -43,6 +43,8 @@ internal sealed class DesktopRegionInput : IDisposable
             throw new InvalidOperationException(
                 "Desktop region action creation failed.");
         _regionAction.AddBinding("<Keyboard>/pageUp");
+        // A key already down at Enable is reported, so its release clears the latch Enable sets.
+        _regionAction.wantsInitialStateCheck = true;
         _actionReference = InputActionReference.Create(_regionAction) ??
                          throw new InvalidOperationException(
                              "Desktop region action reference creation failed.");

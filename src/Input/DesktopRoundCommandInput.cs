@@ -37,6 +37,8 @@ internal sealed class DesktopRoundCommandInput : IDisposable
             throw new InvalidOperationException(
                 "Desktop round action creation failed.");
         _commandAction.AddBinding("<Keyboard>/rightBracket");
+        // A key already down at Enable is reported, so its release clears the latch Enable sets.
+        _commandAction.wantsInitialStateCheck = true;
         _actionReference = InputActionReference.Create(_commandAction) ??
                            throw new InvalidOperationException(
                                "Desktop round action reference creation failed.");

@@ -43,6 +43,8 @@ internal sealed class DiagnosticLoggingInput : IDisposable
                 "<Keyboard>/f11") ??
             throw new InvalidOperationException(
                 "Diagnostic logging F11 action creation failed.");
+        // A key already down at Enable is reported, so its release clears the latch Enable sets.
+        _toggleAction.wantsInitialStateCheck = true;
         _actionReference = InputActionReference.Create(_toggleAction) ??
                          throw new InvalidOperationException(
                              "Diagnostic logging action reference creation failed.");

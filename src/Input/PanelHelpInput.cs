@@ -40,6 +40,8 @@ internal sealed class PanelHelpInput : IDisposable
             InputActionType.Button,
             "<Keyboard>/f1")
             ?? throw new InvalidOperationException("Panel-help F1 action creation failed.");
+        // A key already down at Enable is reported, so its release clears the latch Enable sets.
+        _helpAction.wantsInitialStateCheck = true;
         _actionReference = InputActionReference.Create(_helpAction)
             ?? throw new InvalidOperationException("Panel-help action reference creation failed.");
         _bridgeObject = new GameObject("SultansGameAccessibility.PanelHelpInput");

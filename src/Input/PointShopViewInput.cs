@@ -40,6 +40,8 @@ internal sealed class PointShopViewInput : IDisposable
             InputActionType.Button,
             "<Keyboard>/f2")
             ?? throw new InvalidOperationException("Point-shop view F2 action creation failed.");
+        // A key already down at Enable is reported, so its release clears the latch Enable sets.
+        _viewAction.wantsInitialStateCheck = true;
         _actionReference = InputActionReference.Create(_viewAction)
             ?? throw new InvalidOperationException("Point-shop view action reference creation failed.");
         _bridgeObject = new GameObject("SultansGameAccessibility.PointShopViewInput");

@@ -40,6 +40,8 @@ internal sealed class RitePanelViewInput : IDisposable
             InputActionType.Button,
             "<Keyboard>/x")
             ?? throw new InvalidOperationException("Rite-panel view X action creation failed.");
+        // A key already down at Enable is reported, so its release clears the latch Enable sets.
+        _viewAction.wantsInitialStateCheck = true;
         _actionReference = InputActionReference.Create(_viewAction)
             ?? throw new InvalidOperationException("Rite-panel view action reference creation failed.");
         _bridgeObject = new GameObject("SultansGameAccessibility.RitePanelViewInput");

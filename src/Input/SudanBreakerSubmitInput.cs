@@ -43,6 +43,8 @@ internal sealed class SudanBreakerSubmitInput : IDisposable
             ?? throw new InvalidOperationException("Sudan-breaker Enter action creation failed.");
         // Both Enter keys share one action and one latch, so either one submits.
         _submitAction.AddBinding("<Keyboard>/numpadEnter");
+        // A key already down at Enable is reported, so its release clears the latch Enable sets.
+        _submitAction.wantsInitialStateCheck = true;
         _actionReference = InputActionReference.Create(_submitAction)
             ?? throw new InvalidOperationException("Sudan-breaker action reference creation failed.");
         _bridgeObject = new GameObject("SultansGameAccessibility.SudanBreakerSubmitInput");

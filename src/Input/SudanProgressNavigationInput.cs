@@ -44,6 +44,8 @@ internal sealed class SudanProgressNavigationInput : IDisposable
             ?? throw new InvalidOperationException("Sudan-progress Page Down action creation failed.");
         // Both keys share one action; the callback reads the keyboard to learn the direction.
         _browseAction.AddBinding("<Keyboard>/pageUp");
+        // A key already down at Enable is reported, so its release clears the latch Enable sets.
+        _browseAction.wantsInitialStateCheck = true;
         _actionReference = InputActionReference.Create(_browseAction)
             ?? throw new InvalidOperationException("Sudan-progress action reference creation failed.");
         _bridgeObject = new GameObject("SultansGameAccessibility.SudanProgressNavigationInput");

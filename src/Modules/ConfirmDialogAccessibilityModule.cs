@@ -173,7 +173,8 @@ public sealed class ConfirmDialogAccessibilityModule : IDisposable
         // return early.
         if (_disposed
             || _controllerId == 0
-            || !IsActive(_controller?.gameObject))
+            || _controller == null
+            || !IsActive(_controller.gameObject))
         {
             Deactivate();
             return false;

@@ -298,14 +298,14 @@ public sealed class RitePanelAccessibilityModule : IDisposable
             Log(
                 $"RITE_PANEL_TARGETED_SUBMIT_ENTER panel={controller.GetInstanceID()} " +
                 $"activePanel={_controllerId} top={(IsActivePanelTop() ? '1' : '0')}");
+            var target = _chosenTarget;
+            _chosenTarget = null;
+
             if (!MatchesCurrentController(controller))
             {
                 Log("RITE_PANEL_TARGETED_SUBMIT_SKIPPED reason=controller");
                 return;
             }
-
-            var target = _chosenTarget;
-            _chosenTarget = null;
 
             if (card.gameObject is null)
             {

@@ -155,14 +155,6 @@ public sealed class RiteResultAccessibilityModule : IDisposable
             }
             _lastSelectionId = id;
             _lastSelectionAnnouncement = announcement;
-            // After speaking, the remembered ID is set to the auto button. As a result, the next
-            // selection of the auto button with the same text is skipped, while a reselection of
-            // this control is spoken again.
-            UnityEngine.UI.Button? autoButton = controller.autoPlayButton?.button;
-            if (autoButton is not null)
-            {
-                _lastSelectionId = autoButton.GetInstanceID();
-            }
 
             bool preserveReward = ShouldPreserveRewardQueue("control");
             bool spoken = _speech.Speak(announcement, interrupt: !preserveReward);

@@ -1,4 +1,4 @@
-// Stand-in for the Input System's InputAction: an action bound to key paths; enabled, it fires performed when a bound key goes down and canceled when it goes up.
+// Stand-in for the Input System's InputAction: an action bound to key paths; enabled, it fires performed when a bound key goes down and canceled when that key goes up.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
@@ -12,6 +12,9 @@ namespace UnityEngine.InputSystem
 
         private readonly List<string> _bindings = new List<string>();
 
+        // Bound keys whose press this action reported while enabled: only their release reports canceled.
+        private readonly List<ButtonControl> _down = new List<ButtonControl>();
+
         internal InputAction(string name, string binding)
         {
             this.name = name;
@@ -24,6 +27,12 @@ namespace UnityEngine.InputSystem
         public string name { get; }
 
         public bool enabled { get; private set; }
+
+        /// <summary>
+        /// When set, Enable reports a bound key that is already down as a press (at once here; the engine
+        /// does it at the next input update). A button action leaves it off by default.
+        /// </summary>
+        public bool wantsInitialStateCheck { get; set; }
 
         public event Action<CallbackContext> performed;
 
@@ -47,6 +56,22 @@ namespace UnityEngine.InputSystem
             }
             enabled = true;
             s_enabled.Add(this);
+            if (!wantsInitialStateCheck)
+            {
+                return;
+            }
+            foreach (string path in _bindings)
+            {
+                ButtonControl control = Keyboard.current.Find(path);
+                if (control != null && control.isPressed && !_down.Contains(control))
+                {
+                    _down.Add(control);
+                }
+            }
+            if (_down.Count > 0)
+            {
+                performed?.Invoke(new CallbackContext());
+            }
         }
 
         public void Disable()
@@ -57,6 +82,7 @@ namespace UnityEngine.InputSystem
             }
             enabled = false;
             s_enabled.Remove(this);
+            _down.Clear();
         }
 
         /// <summary>Disables the action and drops its callbacks.</summary>
@@ -68,8 +94,9 @@ namespace UnityEngine.InputSystem
         }
 
         /// <summary>
-        /// A button went down or up: each enabled action bound to it fires performed (down) or canceled (up),
-        /// as the Input System does for a button action when the key crosses its press point.
+        /// A button went down or up: each enabled action bound to it fires performed (down), or canceled (up)
+        /// when it reported that key's press, as the Input System does for a button action when the key
+        /// crosses its press point; a key already down when the action was enabled raises no cancel.
         /// </summary>
         internal static void OnControlChanged(ButtonControl control)
         {
@@ -83,9 +110,10 @@ namespace UnityEngine.InputSystem
                 var context = new CallbackContext();
                 if (control.isPressed)
                 {
+                    action._down.Add(control);
                     action.performed?.Invoke(context);
                 }
-                else
+                else if (action._down.Remove(control))
                 {
                     action.canceled?.Invoke(context);
                 }

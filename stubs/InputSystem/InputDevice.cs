@@ -19,23 +19,26 @@ namespace UnityEngine.InputSystem
             return control;
         }
 
+        /// <summary>Whether a binding path such as "&lt;Keyboard&gt;/f11" names this control.</summary>
+        internal bool Matches(string path, ButtonControl control) => ReferenceEquals(Find(path), control);
+
         /// <summary>
-        /// Whether a binding path such as "&lt;Keyboard&gt;/f11" names this control: the layout and the
-        /// control name are compared without regard to case, as the Input System does.
+        /// The control a binding path names on this device, or null: the layout and the control name are
+        /// compared without regard to case, as the Input System does.
         /// </summary>
-        internal bool Matches(string path, ButtonControl control)
+        internal ButtonControl Find(string path)
         {
             if (string.IsNullOrEmpty(path))
             {
-                return false;
+                return null;
             }
             string prefix = "<" + layout + ">/";
             if (!path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             {
-                return false;
+                return null;
             }
             string controlName = path.Substring(prefix.Length);
-            return _controls.TryGetValue(controlName, out ButtonControl named) && ReferenceEquals(named, control);
+            return _controls.TryGetValue(controlName, out ButtonControl named) ? named : null;
         }
     }
 }

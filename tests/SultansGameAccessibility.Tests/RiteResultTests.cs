@@ -37,6 +37,8 @@ public sealed class RiteResultTests
             Assert.Equal(NativeButtonTextReader.JoinSections(parts.Text("rite_result.control.auto"),
                 parts.Text("settings.state_on")), parts.Spoken[^1]);
             Assert.Equal("Next", Said(parts, panel.btnNext));
+            // A further selection event for the focused control is not spoken again.
+            Assert.Null(parts.SpokenBy(() => panel.btnNext.OnSelect(new BaseEventData(EventSystem.current))));
 
             // Another panel on top of the result: its focus is not the result's.
             var stack = GameApplication.input.activePanelManager.activeControlStack;
