@@ -119,11 +119,11 @@ internal sealed class GameEndAfterStoryInput : IDisposable
         _disposed = true;
     }
 
-    private ActionCallerBinder CreateBinder(InputActionReference action)
+    private ActionCallerBinder CreateBinder(InputActionReference reference)
     {
         ActionCallerBinder binder =
             _bridgeObject.AddComponent<ActionCallerBinder>();
-        binder.Action = action;
+        binder.Action = reference;
         binder.OnEvent = new UnityEvent();
         binder.OnCancel = new UnityEvent();
         return binder;

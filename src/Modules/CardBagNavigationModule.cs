@@ -415,14 +415,14 @@ namespace SultansGameAccessibility.Modules
 
         private void AddFilterButton(BagButtonController owner, int ownerIndex)
         {
-            Transform wing = owner.handBagPanel?.transform;
+            Transform panelRoot = owner.handBagPanel?.transform;
             Button button =
                 FindPersistentButton(
-                    wing,
+                    panelRoot,
                     owner,
                     nameof(BagButtonController.OnShowClassifyClick)) ??
                 FindPersistentButton(
-                    wing,
+                    panelRoot,
                     owner,
                     nameof(BagButtonController.OnHideClassifyClick));
 
@@ -585,8 +585,8 @@ namespace SultansGameAccessibility.Modules
                 return;
             }
 
-            SaveNavigation(control);
             // The original is saved before this Navigation copy is changed and written back.
+            SaveNavigation(control);
             Navigation navigation = control.navigation;
             navigation.mode = Navigation.Mode.None;
             navigation.selectOnLeft = null;

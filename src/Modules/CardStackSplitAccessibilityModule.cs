@@ -321,9 +321,9 @@ public sealed class CardStackSplitAccessibilityModule : IDisposable
 
         // Clamped again because the count may have changed since the quantity was chosen.
         int split = Math.Clamp(_splitCount, 1, maximum);
-        CardController? remainder = card.CardSplit(split);
+        CardController? splitCard = card.CardSplit(split);
         // A failed split keeps split mode and the chosen count, so Enter can be retried.
-        if (remainder is null)
+        if (splitCard is null)
         {
             Log("CARD_SPLIT_FAILED");
             return;

@@ -155,7 +155,7 @@ internal sealed class DesktopNavigationModule : IDisposable
             return TryFocusOverview();
         }
 
-        List<CardController> florins = new();
+        List<CardController> bagCards = new();
         // With no player bag index every active card counts. Otherwise only cards from the current
         // bag are candidates.
         int? bagIndex = GameApplication.player?.BagIndex;
@@ -168,10 +168,10 @@ internal sealed class DesktopNavigationModule : IDisposable
             }
             if (!bagIndex.HasValue || candidate.card.bag == bagIndex.Value)
             {
-                florins.Add(candidate);
+                bagCards.Add(candidate);
             }
         }
-        if (florins.Count == 0)
+        if (bagCards.Count == 0)
         {
             return TryFocusOverview();
         }
@@ -179,7 +179,7 @@ internal sealed class DesktopNavigationModule : IDisposable
         // The clamp keeps the focus near the card that moved. An index past the end selects the
         // last remaining card and a negative one selects the first, e.g. 4 with three cards left
         // gives index 2.
-        CardController selected = florins[Math.Clamp(sourceIndex, 0, florins.Count - 1)];
+        CardController selected = bagCards[Math.Clamp(sourceIndex, 0, bagCards.Count - 1)];
         _lastCardId = selected.GetInstanceID();
         selected.Select();
         return true;
@@ -473,15 +473,15 @@ internal sealed class DesktopNavigationModule : IDisposable
     {
         ArgumentNullException.ThrowIfNull(controller);
         List<RiteController> rites = new();
-        Il2CppSystem.Collections.Generic.List<global::Rite> availableRites = GameApplication.player?.rites;
-        if (availableRites == null)
+        Il2CppSystem.Collections.Generic.List<global::Rite> playerRites = GameApplication.player?.rites;
+        if (playerRites == null)
         {
             return rites;
         }
         int controllerId = controller.GetInstanceID();
-        for (int index = 0; index < availableRites.Count; index++)
+        for (int index = 0; index < playerRites.Count; index++)
         {
-            RiteController candidate = availableRites[index]?.gameObject?.GetComponent<RiteController>();
+            RiteController candidate = playerRites[index]?.gameObject?.GetComponent<RiteController>();
             // Only rites owned by the given controller are kept, in the player's list order. That
             // order sets Left and Right movement.
             if (IsActive(candidate) && candidate.controller != null && candidate.controller.GetInstanceID() == controllerId)
@@ -767,10 +767,10 @@ internal sealed class DesktopNavigationModule : IDisposable
         }
         // The root's own selectable is preferred. After that, the first active descendant in
         // hierarchy order is used.
-        Selectable root_selectable = root.GetComponent<Selectable>();
-        if (IsActive(root_selectable))
+        Selectable rootSelectable = root.GetComponent<Selectable>();
+        if (IsActive(rootSelectable))
         {
-            return root_selectable;
+            return rootSelectable;
         }
         Il2CppArrayBase<Selectable> descendants = root.GetComponentsInChildren<Selectable>(false);
         for (int index = 0; index < descendants.Length; index++)

@@ -125,31 +125,31 @@ public sealed class EscGameMenuAccessibilityModule : IDisposable
             }
 
             // The label falls back to the unreadable-control text, so it never ends up empty.
-            string raw = NativeButtonTextReader.Read(selectable.gameObject);
-            if (raw.Length == 0)
+            string label = NativeButtonTextReader.Read(selectable.gameObject);
+            if (label.Length == 0)
             {
                 Log("ESC_MENU_TEXT_MISSING");
-                raw = _localization.Get(UnreadableControlKey);
+                label = _localization.Get(UnreadableControlKey);
             }
 
             // The disabled suffix is added after the fallback, so a fallback label also gets it.
             if (!selectable.IsInteractable())
             {
-                raw = NativeButtonTextReader.JoinSections(raw, _localization.Get(DisabledSuffixKey));
+                label = NativeButtonTextReader.JoinSections(label, _localization.Get(DisabledSuffixKey));
             }
 
             // The same control with the same text is spoken once. A changed text on the same
             // control, such as becoming disabled, is spoken again.
             int selectionId = selectable.GetInstanceID();
             if (_lastSelectionId == selectionId
-                && string.Equals(_lastAnnouncement, raw, StringComparison.Ordinal))
+                && string.Equals(_lastAnnouncement, label, StringComparison.Ordinal))
             {
                 return;
             }
 
             _lastSelectionId = selectionId;
-            _lastAnnouncement = raw;
-            Speak(raw, "ESC_MENU_FOCUS_SPEECH", "name=" + (selectable.gameObject.name ?? string.Empty));
+            _lastAnnouncement = label;
+            Speak(label, "ESC_MENU_FOCUS_SPEECH", "name=" + (selectable.gameObject.name ?? string.Empty));
         }
         catch (Exception exception)
         {
@@ -207,8 +207,8 @@ public sealed class EscGameMenuAccessibilityModule : IDisposable
             return;
         }
 
-        var queued = _speech.Speak(announcement);
-        Log(marker + (queued ? "_OK" : "_FAILED") + (detail.Length > 0 ? " " + detail : string.Empty)
+        var spoke = _speech.Speak(announcement);
+        Log(marker + (spoke ? "_OK" : "_FAILED") + (detail.Length > 0 ? " " + detail : string.Empty)
             + " length=" + announcement.Length);
     }
 

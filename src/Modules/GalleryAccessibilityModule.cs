@@ -204,16 +204,16 @@ public sealed class GalleryAccessibilityModule : IDisposable {
  /// allowed.
  /// </summary>
  private bool IsAllowedByActiveModal(GameObject selected){
-  var controller=_controller?.gameObject;if(controller is null)return false;
-  var replay=FindActive<OverNewController>(controller);
+  var host=_controller?.gameObject;if(host is null)return false;
+  var replay=FindActive<OverNewController>(host);
   if(replay?.gameObject is not null)return IsWithin(selected,replay.gameObject);
-  var card=FindActive<GalleryCardInfo>(controller);
+  var card=FindActive<GalleryCardInfo>(host);
   if(card?.gameObject is not null)return card.PlotMask?.activeInHierarchy==true?IsWithin(selected,card.PlotMask!):IsWithin(selected,card.gameObject);
-  var cg=FindActive<GalleryCGPanelController>(controller);
+  var cg=FindActive<GalleryCGPanelController>(host);
   if(cg is not null&&cg.BigCGContainer?.gameObject?.activeInHierarchy==true)return IsWithin(selected,cg.BigCGContainer.gameObject);
   return true;
  }
- private bool IsCurrentSource(Component? source){var controller=_controller?.gameObject;return source?.gameObject is not null&&controller is not null&&controller.activeInHierarchy&&IsWithin(source.gameObject,controller);}
+ private bool IsCurrentSource(Component? source){var host=_controller?.gameObject;return source?.gameObject is not null&&host is not null&&host.activeInHierarchy&&IsWithin(source.gameObject,host);}
  /// <summary>
  /// Includes inactive children in the search, then returns the first one whose object is active in
  /// the hierarchy, so a hidden overlay never counts as open.

@@ -304,12 +304,12 @@ internal sealed class GalleryNavigationModule : IDisposable
         for (var index = 0; index < entries.Count; index++)
         {
             var entry = entries[index];
-            var priorNavigation = entry.navigation.selectOnLeft;
+            var priorLeft = entry.navigation.selectOnLeft;
             // Unless every item must return, an entry whose Left already points to another entry
             // keeps it. Only the left edge of each row links back to the rail.
             if (!returnFromEveryItem &&
-                priorNavigation?.gameObject is not null &&
-                entryIds.Contains(priorNavigation.gameObject.GetInstanceID()))
+                priorLeft?.gameObject is not null &&
+                entryIds.Contains(priorLeft.gameObject.GetInstanceID()))
             {
                 continue;
             }
@@ -356,13 +356,13 @@ internal sealed class GalleryNavigationModule : IDisposable
     /// </summary>
     private bool IsCurrentSource(Component? source)
     {
-        var controller = _controller?.transform;
+        var controllerTransform = _controller?.transform;
         var sourceTransform = source?.transform;
-        return controller is not null &&
+        return controllerTransform is not null &&
                sourceTransform is not null &&
                source!.gameObject.activeInHierarchy &&
-               (sourceTransform.GetInstanceID() == controller.GetInstanceID() ||
-                sourceTransform.IsChildOf(controller));
+               (sourceTransform.GetInstanceID() == controllerTransform.GetInstanceID() ||
+                sourceTransform.IsChildOf(controllerTransform));
     }
 
     private static List<Selectable> ActiveSelectables<T>(Transform? root)

@@ -366,9 +366,9 @@ internal sealed class IThinkEventCueEligibility : IDisposable
                     continue;
                 }
 
-                string previousName = name.GetString() ?? string.Empty;
-                string resolved = code.GetString() ?? string.Empty;
-                if (previousName.Length == 0 || resolved.Length == 0)
+                string tagName = name.GetString() ?? string.Empty;
+                string tagCode = code.GetString() ?? string.Empty;
+                if (tagName.Length == 0 || tagCode.Length == 0)
                 {
                     continue;
                 }
@@ -376,8 +376,8 @@ internal sealed class IThinkEventCueEligibility : IDisposable
                 // Both the name and the code map to the code. This way a rule written with either
                 // form resolves to the same lookup key. A later family with the same name
                 // overwrites an earlier one.
-                codes[previousName] = resolved;
-                codes[resolved] = resolved;
+                codes[tagName] = tagCode;
+                codes[tagCode] = tagCode;
             }
 
             _diagnostic(
@@ -406,13 +406,13 @@ internal sealed class IThinkEventCueEligibility : IDisposable
         settlement = default;
         if (!configuration.TryGetProperty(
                 propertyName,
-                out JsonElement array)
-            || array.ValueKind != JsonValueKind.Array)
+                out JsonElement settlements)
+            || settlements.ValueKind != JsonValueKind.Array)
         {
             return SettlementSearch.NoMatch;
         }
 
-        foreach (JsonElement candidate in array.EnumerateArray())
+        foreach (JsonElement candidate in settlements.EnumerateArray())
         {
             // One malformed entry makes the whole list Unsupported. This stops a later entry from
             // being selected when an earlier one might have applied.
@@ -589,8 +589,8 @@ internal sealed class IThinkEventCueEligibility : IDisposable
             return ConditionEvaluation.Unsupported;
         }
 
-        // The counter, rite and card-count keys test the unprefixed key, not the leaf. So
-        // "s1.counter.5" falls through to the tag path and is Unsupported there because of its
+        // The counter, rite and card-count keys test the key with its slot prefix, not the leaf.
+        // So "s1.counter.5" falls through to the tag path and is Unsupported there because of its
         // dot.
         if (key.StartsWith("counter.", StringComparison.Ordinal))
         {

@@ -204,8 +204,8 @@ public sealed class MainMenuAccessibilityModule : IDisposable
             // The label fallback order is: visible button text, then the game translation for the
             // mod or settings button, then the notice label, then the unreadable-control label.
             // The label therefore never ends up empty.
-            string raw = NativeButtonTextReader.Read(button.gameObject);
-            if (raw.Length == 0)
+            string label = NativeButtonTextReader.Read(button.gameObject);
+            if (label.Length == 0)
             {
                 string? gameKey = null;
                 if (_navigation.IsModControl(button))
@@ -219,30 +219,30 @@ public sealed class MainMenuAccessibilityModule : IDisposable
 
                 if (gameKey != null)
                 {
-                    raw = NativeButtonTextReader.ReadGameTranslation(gameKey);
-                    if (raw.Length > 0)
+                    label = NativeButtonTextReader.ReadGameTranslation(gameKey);
+                    if (label.Length > 0)
                     {
                         Log("MENU_TEXT_GAME_KEY:" + gameKey);
                     }
                 }
             }
 
-            if (raw.Length == 0 && _navigation.IsNoticeControl(button))
+            if (label.Length == 0 && _navigation.IsNoticeControl(button))
             {
-                raw = _localization.Get(AnnouncementControlKey);
+                label = _localization.Get(AnnouncementControlKey);
                 Log("MENU_TEXT_LOCALIZATION_KEY:menu.announcement_control");
             }
 
-            if (raw.Length == 0)
+            if (label.Length == 0)
             {
                 Log("MENU_TEXT_MISSING");
-                raw = _localization.Get(UnreadableControlKey);
+                label = _localization.Get(UnreadableControlKey);
             }
 
             // The disabled suffix is added after the fallbacks, so a fallback label also gets it.
             if (!button.IsInteractable())
             {
-                raw = AppendDisabledSuffix(raw);
+                label = AppendDisabledSuffix(label);
             }
 
             int selectionId = selectable.GetInstanceID();
@@ -250,7 +250,7 @@ public sealed class MainMenuAccessibilityModule : IDisposable
             // the disabled state changes the text, so that case is spoken.
             if (_hasLastSelection
                 && _lastSelectionId == selectionId
-                && string.Equals(_lastAnnouncement, raw, StringComparison.Ordinal))
+                && string.Equals(_lastAnnouncement, label, StringComparison.Ordinal))
             {
                 return;
             }
@@ -260,11 +260,11 @@ public sealed class MainMenuAccessibilityModule : IDisposable
             _initialAnnouncementPending = false;
             _lastSelectionId = selectionId;
             _hasLastSelection = true;
-            _lastAnnouncement = raw;
+            _lastAnnouncement = label;
 
-            bool spoke = _speech.Speak(raw, true);
+            bool spoke = _speech.Speak(label, true);
             Log(spoke
-                ? "MENU_FOCUS_SPEECH_OK name=" + (button.gameObject.name ?? string.Empty) + " length=" + raw.Length.ToString()
+                ? "MENU_FOCUS_SPEECH_OK name=" + (button.gameObject.name ?? string.Empty) + " length=" + label.Length.ToString()
                 : "MENU_FOCUS_SPEECH_FAILED");
         }
         catch (Exception ex)

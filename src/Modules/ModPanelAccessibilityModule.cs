@@ -216,11 +216,11 @@ public sealed class ModPanelAccessibilityModule : IDisposable
                 return;
             }
 
-            var announcement = _textReader.ReadProgress(item);
+            var progress = _textReader.ReadProgress(item);
             // With no progress text, the primary action falls back to the item summary so that
             // something is still spoken.
-            var fallback = announcement.Length > 0 ? announcement : _textReader.ReadItem(item);
-            AnnounceItemState(item, fallback, "primary");
+            var announcement = progress.Length > 0 ? progress : _textReader.ReadItem(item);
+            AnnounceItemState(item, announcement, "primary");
         }
         catch (Exception exception)
         {
@@ -238,10 +238,10 @@ public sealed class ModPanelAccessibilityModule : IDisposable
             }
 
             // The secondary action speaks only when there is progress text and has no fallback.
-            var localAction = _textReader.ReadProgress(item);
-            if (localAction.Length > 0)
+            var progress = _textReader.ReadProgress(item);
+            if (progress.Length > 0)
             {
-                AnnounceItemState(item, localAction, "secondary");
+                AnnounceItemState(item, progress, "secondary");
             }
         }
         catch (Exception exception)

@@ -284,7 +284,7 @@ public sealed class RitePanelAccessibilityModule : IDisposable
     }
 
     /// <summary>
-    /// First half of a three-step targeted submit (Begin, TryRedirectTargetedDrop, End). The chosen
+    /// First step of a three-step targeted submit (Begin, TryRedirectTargetedDrop, End). The chosen
     /// target is consumed here even when the submit is skipped, so a stale choice never carries
     /// over to a later card.
     /// </summary>
@@ -366,7 +366,7 @@ public sealed class RitePanelAccessibilityModule : IDisposable
     }
 
     /// <summary>
-    /// Second half of the targeted submit: when the game drops the submitted card on the panel
+    /// Second step of the targeted submit: when the game drops the submitted card on the panel
     /// itself, swap the drop handler for the chosen slot. Every check must match the ids captured
     /// in BeginTargetedCardSubmit, and the redirect happens at most once per submit, so a later
     /// drop in the same submit reaches the panel unchanged.
@@ -390,8 +390,8 @@ public sealed class RitePanelAccessibilityModule : IDisposable
                 return false;
             }
 
-            var sourceController = dropHandler?.TryCast<RitePanelShowController>();
-            if (sourceController is null || sourceController.GetInstanceID() != _controllerId)
+            var dropPanel = dropHandler?.TryCast<RitePanelShowController>();
+            if (dropPanel is null || dropPanel.GetInstanceID() != _controllerId)
             {
                 Log("RITE_PANEL_TARGETED_DROP_SKIPPED reason=handler");
                 return false;

@@ -392,8 +392,8 @@ namespace SultansGameAccessibility.Modules
 
             // Walks up from the selected toggle to the bound root, stopping once it leaves that
             // tree. The nearest SettingToggleGroupsController ancestor is registered.
-            for (Transform current = _boundRoot, item = selectable.transform;
-                 current != null && item != null && item.IsChildOf(current);
+            for (Transform root = _boundRoot, item = selectable.transform;
+                 root != null && item != null && item.IsChildOf(root);
                  item = item.parent)
             {
                 SettingToggleGroupsController controller = item.gameObject?.GetComponent<SettingToggleGroupsController>();

@@ -25,9 +25,9 @@ internal static class CardStackSplitSubmitPatch
         var keyboard = Keyboard.current;
         // The main Enter key and numpad Enter are both treated as the same signal and passed to
         // the module.
-        var numpadPressed = keyboard?.enterKey?.isPressed == true ||
+        var enterPressed = keyboard?.enterKey?.isPressed == true ||
                             keyboard?.numpadEnterKey?.isPressed == true;
-        if (CardStackSplitAccessibilityPatch.GetModule()?.HandleSubmit(__instance, numpadPressed) != true)
+        if (CardStackSplitAccessibilityPatch.GetModule()?.HandleSubmit(__instance, enterPressed) != true)
             return true;
         // The event is used only when the module handled the submit, which stops the game from
         // acting on it a second time.

@@ -234,11 +234,11 @@ internal sealed class DesktopControlTextReader
             return label;
 
         // This is card_vanishing minus life. For example, 10 and 7 give 3, the number of rounds
-        // already used, not the rounds left.
-        int elapsedRounds = card.data.card_vanishing - card.life;
+        // left before the card vanishes.
+        int remainingRounds = card.data.card_vanishing - card.life;
         return NativeButtonTextReader.JoinSections(
             label,
-            Format(CardSudanCountdownKey, elapsedRounds.ToString(System.Globalization.CultureInfo.CurrentUICulture)));
+            Format(CardSudanCountdownKey, remainingRounds.ToString(System.Globalization.CultureInfo.CurrentUICulture)));
     }
 
     private static bool IsCurrentSudanCard(Card card)
@@ -271,7 +271,7 @@ internal sealed class DesktopControlTextReader
     private static string ReadVisibleText(TMP_Text? text)
     {
         if (text == null
-            || text.enabled == false
+            || !text.enabled
             || text.gameObject == null
             || !text.gameObject.activeInHierarchy)
         {

@@ -38,15 +38,15 @@ internal sealed class GameEndTextReader
 
     internal string ReadAfterStory(OverNewController controller)
     {
-        var step2Controller = controller.overNewStep2StoryController;
-        if (step2Controller == null)
+        var storyController = controller.overNewStep2StoryController;
+        if (storyController == null)
         {
             return string.Empty;
         }
 
         // An empty narration is replaced by a fixed message so the position and hint are still
         // spoken.
-        var narration = ReadCurrentAfterStory(step2Controller);
+        var narration = ReadCurrentAfterStory(storyController);
         if (narration.Length == 0)
         {
             narration = _localization.Get("game_end.after_story_unreadable");
@@ -57,8 +57,8 @@ internal sealed class GameEndTextReader
         var position = string.Format(
             CultureInfo.CurrentUICulture,
             _localization.Get("game_end.after_story_position"),
-            step2Controller.AfterStoryItemIndex + 1,
-            step2Controller.AfterStoryItemTotal);
+            storyController.AfterStoryItemIndex + 1,
+            storyController.AfterStoryItemTotal);
         return NativeButtonTextReader.JoinSections(
             position,
             narration,

@@ -123,15 +123,15 @@ internal sealed class RitePanelControlTextReader
 
         for (var index = 0; index < tags.Length; index++)
         {
-            var card = tags[index];
-            if (card is null || !card.enabled || card.gameObject?.activeInHierarchy != true)
+            var tag = tags[index];
+            if (tag is null || !tag.enabled || tag.gameObject?.activeInHierarchy != true)
             {
                 continue;
             }
 
-            var tips = card.TagNode is null
+            var tips = tag.TagNode is null
                 ? string.Empty
-                : NativeButtonTextReader.Normalize(TagNodeExtensions.GetTips(card.TagNode));
+                : NativeButtonTextReader.Normalize(TagNodeExtensions.GetTips(tag.TagNode));
             var label = ReadLeadingLabel(tips);
             if (label.Length == 0)
             {
@@ -140,7 +140,7 @@ internal sealed class RitePanelControlTextReader
 
             if (label.Length > 0)
             {
-                Append(builder, Format("card_info.tag.value", label, card.Value));
+                Append(builder, Format("card_info.tag.value", label, tag.Value));
             }
         }
 

@@ -41,13 +41,13 @@ internal sealed class SudanProgressTextReader
             days = Format(DaysFallbackKey, player.round);
 
         var draw = player?.sudan_pool_cards;
-        var current = player?.sudan_card_pool;
-        if (draw is not null && current is not null)
+        var pool = player?.sudan_card_pool;
+        if (draw is not null && pool is not null)
         {
-            var initialCurrent = GameController.Inst?.GetCurrentSudanCard();
+            var drawnCards = GameController.Inst?.GetCurrentSudanCard();
             // The remaining count includes the cards currently drawn, so a pool of 5 with 2 in
             // hand gives 7 against the draw list size.
-            var total = current.Count + (initialCurrent is null ? 0 : initialCurrent.Count);
+            var total = pool.Count + (drawnCards is null ? 0 : drawnCards.Count);
             return Format(OverviewKey, days, total, draw.Count);
         }
 
