@@ -55,7 +55,9 @@ public sealed class Plugin : BasePlugin
     private CardInfoAccessibilityModule? _cardInfo;
     private OptionNarrationModule? _optionNarration;
     private WizardNarrationModule? _wizardNarration;
-    private SudanProgressAccessibilityModule? _sudanProgress;    private SudanRedrawAccessibilityModule? _sudanRedraw;    private BeginGuideNarrationModule? _beginGuideNarration;
+    private SudanProgressAccessibilityModule? _sudanProgress;
+    private SudanRedrawAccessibilityModule? _sudanRedraw;
+    private BeginGuideNarrationModule? _beginGuideNarration;
     private DiagnosticLoggingInput? _diagnosticLoggingInput;
     private LocalizationCatalog? _localization;
     private TolkSpeechOutput? _speech;
@@ -115,11 +117,10 @@ public sealed class Plugin : BasePlugin
                 _runtimeReady = true;
                 return;
             }
-            MainMenuAccessibilityModule mainMenu = new(
+            _mainMenu = new MainMenuAccessibilityModule(
                 localization,
                 _speech,
                 diagnostic);
-            _mainMenu = mainMenu;
             _mainMenuNotice = new MainMenuNoticeNarrationModule(_speech, diagnostic);
             _settings = new SettingsAccessibilityModule(
                 localization,
@@ -370,7 +371,8 @@ public sealed class Plugin : BasePlugin
             // step.
             _beginGuideNarration = null;
             _sudanProgress?.Dispose();
-            _sudanProgress = null;            _sudanRedraw = null;
+            _sudanProgress = null;
+            _sudanRedraw = null;
             _wizardNarration = null;
             _optionNarration?.Dispose();
             _optionNarration = null;
@@ -578,7 +580,10 @@ public sealed class Plugin : BasePlugin
         SudanRedrawAccessibilityPatch.Reset();
         BeginGuideNarrationPatch.Reset();
         _beginGuideNarration = null;
-        _sudanProgress?.Dispose();        _sudanProgress = null;        _sudanRedraw = null;        _wizardNarration = null;
+        _sudanProgress?.Dispose();
+        _sudanProgress = null;
+        _sudanRedraw = null;
+        _wizardNarration = null;
         _optionNarration?.Dispose();
         _optionNarration = null;
         _changeName?.Dispose();

@@ -314,7 +314,7 @@ public sealed class CardEquipmentAccessibilityModule : IDisposable
             var confirmed = equipped != null;
             // Success is judged only by the slot type now holding some equipment, not by it being
             // the chosen candidate.
-            RestoreSlotAndSpeak(confirmed && equipped != null
+            RestoreSlotAndSpeak(equipped != null
                 ? _textReader.ReadEquipped(equipped)
                 : _textReader.ReadFailed());
             Log(confirmed

@@ -56,7 +56,7 @@ public sealed class HelpPanelAccessibilityModule : IDisposable
         {
             // Re-resolving through the GameObject yields null when the native object is gone, so a
             // destroyed controller is dropped before any member is read.
-            var gui = ((Component)controller)?.gameObject?.GetComponent<GameController>();
+            var gui = controller?.gameObject?.GetComponent<GameController>();
             var button = ResolveDesktopHelpButton(gui?.HelpBtn);
             // The disposed check comes after resolution on purpose, so that only the resolution
             // itself can throw into the catch below.
@@ -102,7 +102,7 @@ public sealed class HelpPanelAccessibilityModule : IDisposable
     {
         try
         {
-            var candidate = ((Component)controller)?.gameObject?.GetComponent<GameController>();
+            var candidate = controller?.gameObject?.GetComponent<GameController>();
             if (candidate is not null && candidate.GetInstanceID() == _desktopControllerId)
                 UnbindDesktopHelp();
         }
@@ -119,7 +119,7 @@ public sealed class HelpPanelAccessibilityModule : IDisposable
     {
         try
         {
-            var candidate = ((Component)controller)?.gameObject?.GetComponent<HelpPanelController>();
+            var candidate = controller?.gameObject?.GetComponent<HelpPanelController>();
             // A blank type has no page to read, so the call is ignored rather than clearing the
             // tracked panel.
             if (_disposed || candidate is null || string.IsNullOrWhiteSpace(type) || !IsActive(candidate))
@@ -151,7 +151,7 @@ public sealed class HelpPanelAccessibilityModule : IDisposable
     {
         try
         {
-            var candidate = ((Component)controller)?.gameObject?.GetComponent<HelpPanelController>();
+            var candidate = controller?.gameObject?.GetComponent<HelpPanelController>();
             if (_disposed || candidate is null || !IsActive(candidate))
                 return;
 
@@ -198,7 +198,7 @@ public sealed class HelpPanelAccessibilityModule : IDisposable
     {
         try
         {
-            var candidate = ((Component)panel)?.gameObject?.GetComponent<HelpPanelController>();
+            var candidate = panel?.gameObject?.GetComponent<HelpPanelController>();
             if (candidate is not null && IsCurrent(candidate))
             {
                 Log("HELP_PANEL_MODULE_INACTIVE");
@@ -324,8 +324,8 @@ public sealed class HelpPanelAccessibilityModule : IDisposable
 
     private static bool IsActive(HelpPanelController controller)
     {
-        return ((Component)controller).gameObject is not null
-            && ((Component)controller).gameObject.activeInHierarchy;
+        return controller.gameObject is not null
+            && controller.gameObject.activeInHierarchy;
     }
 
     private static Button ResolveDesktopHelpButton(GameObject root)
@@ -347,7 +347,7 @@ public sealed class HelpPanelAccessibilityModule : IDisposable
     {
         var clickEvent = button.onClick;
         var persistentCount = clickEvent?.GetPersistentEventCount() ?? 0;
-        var candidates = ((Component)controller).gameObject.GetComponentsInChildren<Transform>(true);
+        var candidates = controller.gameObject.GetComponentsInChildren<Transform>(true);
         // Only persistent listeners set up in the editor are inspected; listeners added at runtime
         // do not show up in this count.
         for (var index = 0; index < persistentCount; index++)
@@ -365,7 +365,7 @@ public sealed class HelpPanelAccessibilityModule : IDisposable
             // that lives under this controller.
             for (var candidateIndex = 0; candidateIndex < candidates.Length; candidateIndex++)
             {
-                var candidate = ((Component)candidates[candidateIndex])?.gameObject;
+                var candidate = candidates[candidateIndex]?.gameObject;
                 if (candidate is not null && candidate.GetInstanceID() == targetId)
                     return candidate;
             }

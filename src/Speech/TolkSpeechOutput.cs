@@ -61,7 +61,7 @@ public sealed class TolkSpeechOutput : ISpeechOutput
             var speech = loaded && _api.HasSpeech();
             // Speech counts as available only when Tolk is loaded and a speech-capable screen
             // reader is present.
-            IsAvailable = loaded && speech;
+            IsAvailable = speech;
             _diagnostic($"TOLK_STATUS loaded={(loaded ? "1" : "0")} speech={(speech ? "1" : "0")}");
         }
         catch (Exception exception)

@@ -184,7 +184,7 @@ internal sealed class CardBagControlTextReader(LocalizationCatalog localization)
         // two bags, the lower index wins. Keys beyond the bag count are never checked.
         for (int index = 0; index < bags.Count; index++)
         {
-            if (assignments.ContainsKey(index) == true
+            if (assignments.ContainsKey(index)
                 && assignments[index]?.Contains(type) == true)
             {
                 return index;

@@ -118,7 +118,7 @@ internal sealed class DifficultyTextReader
 
     private static string ReadVisibleText(TMP_Text? text)
     {
-        if (text?.gameObject == null || text.enabled == false || !text.gameObject.activeInHierarchy)
+        if (text?.gameObject == null || !text.enabled || !text.gameObject.activeInHierarchy)
             return string.Empty;
 
         return NativeButtonTextReader.Normalize(text.text);
