@@ -15,11 +15,11 @@ internal sealed class DesktopRegionInput : IDisposable
     private readonly InputActionReference _actionReference;
     private readonly GameObject _bridgeObject;
     private readonly ActionCallerBinder _binder;
-    private readonly Action _managedPerformed;
     /// <summary>
     /// The managed delegates are held in fields so they stay reachable for as long as the converted
     /// callbacks that wrap them are registered.
     /// </summary>
+    private readonly Action _managedPerformed;
     private readonly Action _managedCanceled;
     private readonly UnityAction _performed;
     private readonly UnityAction _canceled;

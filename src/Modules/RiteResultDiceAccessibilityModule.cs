@@ -12,7 +12,7 @@ namespace SultansGameAccessibility.Modules
     /// <summary>
     /// Accessibility layer for the dice-count prompt on the rite result panel. It tracks one prompt
     /// controller at a time by instance id; every handler ignores calls for any other controller,
-    /// and nothing is spoken until Activate has set the ready flag.
+    /// and nothing for the count prompt is spoken until Activate has set the ready flag.
     /// </summary>
     public sealed class RiteResultDiceAccessibilityModule : IDisposable
     {
@@ -426,8 +426,8 @@ namespace SultansGameAccessibility.Modules
             RiteResultDiceCountPromptController controller = _controller;
             Button next = _parent?.btnNext;
             // When nothing is pending, focus goes straight to the continue button while it is
-            // active. Otherwise the first interactable control in the list is used, then the first
-            // control, then the continue button.
+            // active. Otherwise the first interactable control in the list is used, then the continue
+            // button while it is active, then the first control.
             if (controller != null && controller.GoldAddCount <= 0 && !controller.RedrawUsed && IsActive(next))
             {
                 return next;
@@ -531,6 +531,8 @@ namespace SultansGameAccessibility.Modules
         private void SetSelection(Selectable selectable, bool suppressSpeech)
         {
             InputManagerNew input = GameApplication.input;
+            // This throws when there is no input manager, so callers' catch blocks treat it as a
+            // failed activation or move.
             if (input == null)
             {
                 throw new InvalidOperationException("Rite-result dice input manager is unavailable.");
@@ -538,8 +540,6 @@ namespace SultansGameAccessibility.Modules
             // Passing false clears any pending skip, so a previously suppressed id cannot silence
             // this later selection.
             _selectionToSuppressId = suppressSpeech ? selectable.GetInstanceID() : 0;
-            // This throws when there is no input manager, so callers' catch blocks treat it as a
-            // failed activation or move.
             input.SetSelectionGameObject(selectable.gameObject);
         }
 
@@ -642,8 +642,8 @@ namespace SultansGameAccessibility.Modules
             }
             // Unlike the preparation prompt, this clears the queue, so the newest focus or state
             // change interrupts older speech.
-            bool queued = _speech.Speak(announcement, interrupt: true);
-            Log(queued ? marker + "_OK length=" + announcement.Length : marker + "_FAILED");
+            bool spoke = _speech.Speak(announcement, interrupt: true);
+            Log(spoke ? marker + "_OK length=" + announcement.Length : marker + "_FAILED");
         }
 
         private void Log(string message)

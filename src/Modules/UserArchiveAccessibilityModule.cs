@@ -12,11 +12,6 @@ namespace SultansGameAccessibility.Modules;
 /// </summary>
 public sealed class UserArchiveAccessibilityModule : IDisposable
 {
-    /// <summary>
-    /// Selection ids and the last spoken text let a repeated focus event on the same control stay
-    /// silent; every context change clears them so the first focus in a new context is always
-    /// spoken.
-    /// </summary>
     private readonly ISpeechOutput _speech;
     private readonly Action<string> _diagnostic;
     private readonly UserArchiveTextReader _textReader;
@@ -31,6 +26,11 @@ public sealed class UserArchiveAccessibilityModule : IDisposable
     private int _archiveId = 0;
     private int _confirmationId = 0;
     private int _nameInputId = 0;
+    /// <summary>
+    /// Selection ids and the last spoken text let a repeated focus event on the same control stay
+    /// silent; every context change clears them so the first focus in a new context is always
+    /// spoken.
+    /// </summary>
     private int _lastSelectionId = 0;
     private string _lastAnnouncement = string.Empty;
     /// <summary>

@@ -49,7 +49,7 @@ internal static class DesktopDestroyPatch
 }
 
 /// <summary>
-/// Lets accessibility decide whether a gamepad selection may advance.
+/// Announces a desktop rite when it takes the selection.
 /// </summary>
 [HarmonyPatch(typeof(RiteController), "OnSelect")]
 internal static class DesktopRiteSelectionPatch

@@ -24,7 +24,7 @@ namespace SultansGameAccessibility.Patches
         [HarmonyPostfix]
         private static void Postfix(RiteResultPanelController __instance)
         {
-            // Settlement passes an empty string as the initial text.
+            // Settlement has no initial result text, so an empty one is passed.
             RiteResultLifecyclePatch.GetModule()?.Activate(__instance, string.Empty);
         }
     }
